@@ -1,0 +1,114 @@
+using TraceTrainerNet8.Exceptions;
+using TraceTrainerNet8.Models;
+using static TraceTrainerNet8.Commons.MetaData;
+
+namespace TraceTrainerNet8.Commons
+{
+    /// <summary>
+    /// Parses one comma-separated field outline: type, name, then four corners as
+    /// latitude/longitude pairs, in a fixed field order.
+    /// </summary>
+    public class ClipUtil
+    {
+        /// <summary>
+        /// Needs at least 10 fields; MapType.英式橄榄球 needs 14. Extra fields beyond those are ignored.
+        /// Any parse failure throws OperationCodeException with OperationCode.剪贴板数据错误 rather than
+        /// returning a partial MapInfo.
+        /// </summary>
+        public static MapInfo ConvertMapInfo(string mapInfoString)
+        {
+            MapInfo mapInfo = new();
+            bool flag = true;
+            // Splitting on commas means a name that contains a comma shifts every later field and
+            // fails parsing.
+            string[] array = mapInfoString.Split(',');
+            if (array.Length >= 10)
+            {
+                int mapType;
+                if (int.TryParse(array[0], out mapType))
+                {
+                    double TopLeft_Latitude
+                        , TopLeft_Longitude
+                        , TopRight_Latitude
+                        , TopRight_Longitude
+                        , BottomRight_Latitude
+                        , BottomRight_Longitude
+                        , BottomLeft_Latitude
+                        , BottomLeft_Longitude;
+                    // Order is fixed: TL, TR, BR, BL. Each corner is latitude first, then
+                    // longitude. TryParse uses the current culture, so a decimal comma locale can
+                    // also break parsing.
+                    if (double.TryParse(array[2], out TopLeft_Latitude)
+                        && double.TryParse(array[3], out TopLeft_Longitude)
+                        && double.TryParse(array[4], out TopRight_Latitude)
+                        && double.TryParse(array[5], out TopRight_Longitude)
+                        && double.TryParse(array[6], out BottomRight_Latitude)
+                        && double.TryParse(array[7], out BottomRight_Longitude)
+                        && double.TryParse(array[8], out BottomLeft_Latitude)
+                        && double.TryParse(array[9], out BottomLeft_Longitude))
+                    {
+                        // 如果是橄榄球，则获取橄榄球球门信息
+                        if (mapType == (int)MapType.英式橄榄球 && array.Length >= 14)
+                        {
+                            double rugbyTopGateX
+                                , rugbyTopGateY
+                                , rugbyBottomGateX
+                                , rugbyBottomGateY;
+                            if (double.TryParse(array[10], out rugbyTopGateX)
+                                && double.TryParse(array[11], out rugbyTopGateY)
+                                && double.TryParse(array[12], out rugbyBottomGateX)
+                                && double.TryParse(array[13], out rugbyBottomGateY))
+                            {
+                                mapInfo = new MapInfo
+                                {
+                                    MapName = array[1],
+                                    MapType = mapType,
+                                    TopLeft = new SimpleLocation(TopLeft_Latitude, TopLeft_Longitude),
+                                    TopRight = new SimpleLocation(TopRight_Latitude, TopRight_Longitude),
+                                    BottomRight = new SimpleLocation(BottomRight_Latitude, BottomRight_Longitude),
+                                    BottomLeft = new SimpleLocation(BottomLeft_Latitude, BottomLeft_Longitude),
+                                    RugbyTopGate = new SimpleLocation(rugbyTopGateX, rugbyTopGateY),
+                                    RugbyBottomGate = new SimpleLocation(rugbyBottomGateX, rugbyBottomGateY)
+                                };
+                            }
+                            else
+                            {
+                                flag = false;
+                            }
+                        }
+                        else
+                        {
+                            mapInfo = new MapInfo
+                            {
+                                MapName = array[1],
+                                MapType = mapType,
+                                TopLeft = new SimpleLocation(TopLeft_Latitude, TopLeft_Longitude),
+                                TopRight = new SimpleLocation(TopRight_Latitude, TopRight_Longitude),
+                                BottomRight = new SimpleLocation(BottomRight_Latitude, BottomRight_Longitude),
+                                BottomLeft = new SimpleLocation(BottomLeft_Latitude, BottomLeft_Longitude)
+                            };
+                        }
+                    }
+                    else
+                    {
+                        flag = false;
+                    }
+                }
+                else
+                {
+                    flag = false;
+                }
+            }
+            else
+            {
+                flag = false;
+            }
+            // Every failure path only clears the flag, so all of them end in this single throw.
+            if (!flag)
+            {
+                throw new OperationCodeException(OperationCode.剪贴板数据错误);
+            }
+            return mapInfo;
+        }
+    }
+}

@@ -1,0 +1,16 @@
+namespace TraceTrainerNet8.Commons
+{
+    public static class TimeDelayUtil
+    {
+        /// <summary>
+        /// The value goes straight to Thread.Sleep, which reads it as milliseconds.
+        /// </summary>
+        public static async Task DelayFunc(int secondTime)
+        {
+            await Task.Run(() =>
+            {
+                Thread.Sleep(secondTime);
+            });
+        }
+    }
+}
