@@ -1,6 +1,6 @@
 namespace TraceTrainerNet8.Commons
 {
-    public class ByteUtil
+    public static class ByteUtil
     {
         /// <summary>
         /// The byte order of the wire data is taken as little-endian. The values are reversed only
@@ -11,7 +11,7 @@ namespace TraceTrainerNet8.Commons
         /// <summary>
         /// The value is truncated to 16 bits; for example, 70000 becomes 4464.
         /// </summary>
-        public static byte[] Get2Bytes(int i)
+        public static byte[] Get2Bytes(this int i)
         {
             var result = BitConverter.GetBytes((ushort)i);
 

@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.Serialization;
-using TraceTrainerNet8.Commons.MetaData;
+using static TraceTrainerNet8.Commons.MetaData;
 
 namespace TraceTrainerNet8.Exceptions
 {

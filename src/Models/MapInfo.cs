@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 using LiteDB;
 using Microsoft.Maui.Devices.Sensors;
 using TraceTrainerNet8.Commons;
-using TraceTrainerNet8.Commons.MetaData;
+using static TraceTrainerNet8.Commons.MetaData;
 
 namespace TraceTrainerNet8.Models;
 

@@ -1,5 +1,5 @@
 using System.Text.Json.Serialization;
-using TraceTrainerNet8.Commons.MetaData;
+using static TraceTrainerNet8.Commons.MetaData;
 
 namespace TraceTrainerNet8.Models;
 public class SimpleMessage : IMessage<string>{

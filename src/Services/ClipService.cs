@@ -1,5 +1,5 @@
 using TraceTrainerNet8.Commons;
-using TraceTrainerNet8.Commons.MetaData;
+using static TraceTrainerNet8.Commons.MetaData;
 using TraceTrainerNet8.Exceptions;
 using TraceTrainerNet8.Models;
 

@@ -13,12 +13,15 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using TraceTrainerNet8.Commons;
-using TraceTrainerNet8.Commons.MetaData;
+using static TraceTrainerNet8.Commons.MetaData;
 using TraceTrainerNet8.DTOs;
 using TraceTrainerNet8.Exceptions;
 using TraceTrainerNet8.Models;
 using TraceTrainerNet8.Models.MiddleWareContainer;
 using TraceTrainerNet8.Stores;
+using Device = TraceTrainerNet8.Models.Device;
+using DeviceTransmissionState = TraceTrainerNet8.Models.DeviceTransmissionState;
+using MockModel = TraceTrainerNet8.Models.MockModel;
 
 namespace TraceTrainerNet8.Services
 {
@@ -1450,7 +1453,7 @@ namespace TraceTrainerNet8.Services
                         _autoReciveAllHistoryMessage.AddDeviceState(new
                             DeviceTransmissionState
                         {
-                            TransmissionState = TransmissionState.失败可能是蓝牙干扰或者蓝牙已经断开,
+                            TransmissionState = (int)MetaData.DeviceTransmissionState.不在线或信号差,
                             Device = device
                         });
                     }

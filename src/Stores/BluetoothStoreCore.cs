@@ -10,10 +10,9 @@ using Plugin.BLE;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
-using Plugin.BLE.Abstractions.Exceptions;
 using System.Diagnostics;
 using TraceTrainerNet8.Commons;
-using TraceTrainerNet8.Commons.MetaData;
+using static TraceTrainerNet8.Commons.MetaData;
 using TraceTrainerNet8.Models;
 using TraceTrainerNet8.Exceptions;
 

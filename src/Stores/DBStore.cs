@@ -12,10 +12,10 @@ public class DBStore : IDBStore
 
     private const string DB_NAME = "TT.db";
 
-    private const string TABLE_TTRESULT = "TTResult";
-    private const string TABLE_MEMBER = "Member";
-    private const string TABLE_MAPINFO = "MapInfo";
-    private const string TABLE_DEVICE = "Device";
+    public const string TABLE_TTRESULT = "TTResult";
+    public const string TABLE_MEMBER = "Member";
+    public const string TABLE_MAPINFO = "MapInfo";
+    public const string TABLE_DEVICE = "Device";
 
     static readonly string DB_PATH = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
