@@ -1182,13 +1182,13 @@ namespace TraceTrainerNet8.Services
                     var summaryidList = item.HistoryList.Select(x => x.IdFromSummary).Distinct().ToList();
                     // The full summary list is read again for every session in the race.
                     var summaryList = await _dbService.ReadTTResultSummaryList();
-                    // The ids taken from HistoryList are matched against IdFromTTResult, and the
-                    // same key is used by Find below.
-                    var deepSummaryList = summaryList.Where(x => summaryidList.Contains(x.IdFromTTResult)).ToList().
+                    // HistoryList points at summaries by their Id, and the same key is used by Find
+                    // below.
+                    var deepSummaryList = summaryList.Where(x => summaryidList.Contains(x.Id)).ToList().
                         Select(x => _mapper.Map<HistorySummary>(x)).ToList(); //深拷贝
                     deepSummaryList.ForEach(x => { 
                         x.RecordMap = item.UseMap;  //需要填充地图
-                        var historyListMap = item.HistoryList.Find(b=>b.IdFromSummary == x.IdFromTTResult);
+                        var historyListMap = item.HistoryList.Find(b=>b.IdFromSummary == x.Id);
                         if(historyListMap != null)
                         {
                             // Entries with no matching HistoryList item keep their stored range.
