@@ -19,12 +19,14 @@ static class TrackerFiles
            "Records": [{"Id": 1, "State": 2, "Date": "2026-12-10", "Points": [{{Plain()}}]}]}]}
         """;
 
-    /// <summary>20 points from 36000 s, 48 units (0.000008°) north each second.</summary>
-    public static double Lat(int index) => 30.1 + index * 0.000008;
+    /// <summary>20 points from 36000 s, 48 units (0.000008°) north and east each second.</summary>
+    public static double Lat(int index) => Math.Round(30.1 + index * 0.000008, 9);
+
+    public static double Lon(int index) => Math.Round(120.2 + index * 0.000008, 9);
 
     public static readonly double[] HalfSeconds = [40000, 40000.5, 40001, 40002.5, 40003, 40003.5, 40004];
 
-    static string Plain() => string.Join(",", Enumerable.Range(0, 20).Select(i => $"[{Lat(i)}, 120.2, {36000 + i}]"));
+    static string Plain() => string.Join(",", Enumerable.Range(0, 20).Select(i => FormattableString.Invariant($"[{Lat(i)}, {Lon(i)}, {36000 + i}]")));
 
-    static string Halves() => string.Join(",", HalfSeconds.Select((second, i) => $"[{Lat(i)}, 120.2, {second}]"));
+    static string Halves() => string.Join(",", HalfSeconds.Select((second, i) => FormattableString.Invariant($"[{Lat(i)}, {Lon(i)}, {second}]")));
 }

@@ -36,9 +36,10 @@ while ((line = Console.In.ReadLine()) != null)
     }
 }
 
-while (DateTime.UtcNow - output.LastLine < TimeSpan.FromSeconds(3))
+TimeSpan quiet;
+while ((quiet = DateTime.UtcNow - output.LastLine) < TimeSpan.FromSeconds(3))
 {
-    await Task.Delay(TimeSpan.FromSeconds(3) - (DateTime.UtcNow - output.LastLine));
+    await Task.Delay(TimeSpan.FromSeconds(3) - quiet);
 }
 
 /// <summary>
