@@ -110,20 +110,16 @@ public class ExportJobTests
         Assert.Equal([1], Jobs.Codes(lines));
     }
 
-    [Fact]
-    public void ShareTranscriptSharesAWorkbook()
+    [Theory]
+    [InlineData($"ShareTranscript [{Jobs.Transcript},[\"{Jobs.Png}\"]]", "shared", "transcript(")]
+    [InlineData($"ShareTranscripts [[{Jobs.Transcript},{Jobs.Transcript}]]", "shared", "transcripts(")]
+    [InlineData($"DownloadTranscript [{Jobs.Transcript},null]", "saved", "transcript(")]
+    [InlineData($"DownloadTranscripts [[{Jobs.Transcript}]]", "saved", "transcripts(")]
+    public void TranscriptJobsShareOrSaveAWorkbook(string call, string folder, string start)
     {
         var phone = NewPhone();
-        Assert.Equal([1], Jobs.Codes(HostRun.Run(phone, $"ShareTranscript [{Jobs.Transcript},[\"{Jobs.Png}\"]]")));
-        Jobs.IsXls(Jobs.Shared(phone, "shared", "transcript("));
-    }
-
-    [Fact]
-    public void ShareTranscriptsSharesAWorkbook()
-    {
-        var phone = NewPhone();
-        Assert.Equal([1], Jobs.Codes(HostRun.Run(phone, $"ShareTranscripts [[{Jobs.Transcript},{Jobs.Transcript}]]")));
-        Jobs.IsXls(Jobs.Shared(phone, "shared", "transcripts("));
+        Assert.Equal([1], Jobs.Codes(HostRun.Run(phone, call)));
+        Jobs.IsXls(Jobs.Shared(phone, folder, start));
     }
 
     [Fact]
@@ -141,22 +137,6 @@ public class ExportJobTests
         var phone = NewPhone();
         Assert.Equal([1], Jobs.Codes(HostRun.Run(phone, $"DownloadDetailResultImg [\"{Jobs.Png}\"]")));
         Jobs.IsPng(Jobs.Shared(phone, "saved", "result("));
-    }
-
-    [Fact]
-    public void DownloadTranscriptSavesAWorkbook()
-    {
-        var phone = NewPhone();
-        Assert.Equal([1], Jobs.Codes(HostRun.Run(phone, $"DownloadTranscript [{Jobs.Transcript},null]")));
-        Jobs.IsXls(Jobs.Shared(phone, "saved", "transcript("));
-    }
-
-    [Fact]
-    public void DownloadTranscriptsSavesAWorkbook()
-    {
-        var phone = NewPhone();
-        Assert.Equal([1], Jobs.Codes(HostRun.Run(phone, $"DownloadTranscripts [[{Jobs.Transcript}]]")));
-        Jobs.IsXls(Jobs.Shared(phone, "saved", "transcripts("));
     }
 
     [Fact]
