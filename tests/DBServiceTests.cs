@@ -62,6 +62,7 @@ public class DBServiceTests
     {
         var error = await Assert.ThrowsAsync<OperationCodeException>(() => _db.ReadFixTTResultById(new HistorySummary { IdFromTTResult = 999999 }));
         Assert.Equal(OperationCode.读取失败数据库中没有记录, error.OperationCode);
+        Assert.Null(await _db.HidenShare(new HistorySummary { IdFromTTResult = 999999 }));
     }
 
     [Fact]

@@ -26,14 +26,14 @@ public class HistorySummaryTests
     }
 
     [Fact]
-    public void UseRangeTrimsTheStartThenTheRestFromTheEnd()
+    public void UseRangeTrimsEachEndByItsShareOfTheWholeDuration()
     {
         var summary = new HistorySummary(1, 2, 101, 36000, 39600, 100, "u");
         summary.SetUseRangeAndChangeOther([10, 90]);
 
-        Assert.Equal(2916, summary.DurationSecond);
+        Assert.Equal(2880, summary.DurationSecond);
         Assert.Equal(36360, summary.StartSecondFromDay);
-        Assert.Equal(39276, summary.EndSecondFromDay);
+        Assert.Equal(39240, summary.EndSecondFromDay);
     }
 
     [Fact]
@@ -147,14 +147,14 @@ public class MapperTests
     public void RawPointsAreSpreadToTenthsOfASecond()
     {
         var package = new HistoryPackage(0);
-        foreach (var second in new[] { 10, 10, 11, 20, 21 })
+        foreach (var second in new[] { 10, 10, 11, 20, 21, 30, 30, 35 })
         {
             package.AddSimpleLocation(new SimpleLocation(30, 120 + second / 1000d) { TimeCountFromDaySecond = second });
         }
         var mock = _mapper.Map<MockTTResult>(new TTResult { HistoryPackages = [package] });
 
         var times = mock.LocationPackages.Select(x => Math.Round(x.TimeCountFromDaySecond, 1)).ToList();
-        Assert.Equal([10, 10.1, 10.2, 10.3, 10.4, 10.5, 10.6, 10.7, 10.8, 10.9, 11, 20, 20.1, 20.2, 20.3, 20.4, 20.5, 20.6, 20.7, 20.8, 20.9], times);
+        Assert.Equal([10, 10.1, 10.2, 10.3, 10.4, 10.5, 10.6, 10.7, 10.8, 10.9, 11, 20, 20.1, 20.2, 20.3, 20.4, 20.5, 20.6, 20.7, 20.8, 20.9, 21, 30, 30.1, 30.2, 30.3, 30.4, 30.5], times);
         Assert.Equal(120.0104, mock.LocationPackages[7].Longitude, 6);
     }
 

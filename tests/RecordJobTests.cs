@@ -107,6 +107,8 @@ public class ExportJobTests
         Assert.StartsWith("# shared: Share raw history TempRawHistory(", Jobs.Line(lines, "# shared"));
         var json = JsonDocument.Parse(Encoding.UTF8.GetString(Jobs.Shared(phone, "shared", "TempRawHistory")).TrimStart('\uFEFF')).RootElement;
         Assert.NotEqual(0, json.GetProperty("LocationPackages").GetArrayLength());
+        var distance = json.GetProperty("FixSimpleCoordinates").EnumerateArray().Sum(x => x.GetProperty("DistanceToPrevious").GetDouble());
+        Assert.Equal(distance, json.GetProperty("TotalDistance").GetDouble(), 6);
         Assert.Equal([1], Jobs.Codes(lines));
     }
 

@@ -59,7 +59,6 @@ public class ClipUtilTests
         Assert.Equal((30.19, 120.15), (rugby.RugbyTopGate.Latitude, rugby.RugbyTopGate.Longitude));
         Assert.Equal((30.11, 120.15), (rugby.RugbyBottomGate.Latitude, rugby.RugbyBottomGate.Longitude));
 
-        Assert.Null(ClipUtil.ConvertMapInfo($"5,R,{corners}").RugbyTopGate);
         var badGate = Assert.Throws<OperationCodeException>(() => ClipUtil.ConvertMapInfo($"5,R,{corners},x,120.15,30.11,120.15"));
         Assert.Equal(OperationCode.剪贴板数据错误, badGate.OperationCode);
     }
@@ -67,6 +66,7 @@ public class ClipUtilTests
     [Theory]
     [InlineData("0,Home,30.2,120.1,30.2,120.2,30.1,120.2,30.1")]
     [InlineData("x,Home,30.2,120.1,30.2,120.2,30.1,120.2,30.1,120.1")]
+    [InlineData("5,R,30.2,120.1,30.2,120.2,30.1,120.2,30.1,120.1")]
     [InlineData("0,Home,30.2,120.1,30.2,north,30.1,120.2,30.1,120.1")]
     public void AnyBadFieldIsClipboardDataError(string text)
     {

@@ -2,7 +2,8 @@ namespace TraceTrainerNet8.Tests;
 
 /// <summary>
 /// PHONE/devices.json with two trackers in range: "$ACT-01" and one that isn't a tracker of the
-/// app's. Record 1 is plain, one point a second; record 2 has half-seconds and a gap.
+/// app's, without their service. Record 1 is plain, one point a second; record 2 has half-seconds
+/// and a gap.
 /// </summary>
 static class TrackerFiles
 {
@@ -15,7 +16,7 @@ static class TrackerFiles
           {"Id": "{{Act}}", "Name": "$ACT-01", "Rssi": -55, "Power": 375, "Position": [30.1, 120.2],
            "Records": [{"Id": 1, "State": 2, "Date": "2026-12-10", "Points": [{{Plain()}}]},
                        {"Id": 2, "State": 2, "Date": "2026-12-10", "Points": [{{Halves()}}]}]},
-          {"Id": "{{Other}}", "Name": "Other-02", "Rssi": -40, "Power": 420, "Position": [30.1, 120.2],
+          {"Id": "{{Other}}", "Name": "Other-02", "Rssi": -40, "Power": 420, "Position": [30.1, 120.2], "Service": false,
            "Records": [{"Id": 1, "State": 2, "Date": "2026-12-10", "Points": [{{Plain()}}]}]}]}
         """;
 

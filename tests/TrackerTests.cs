@@ -69,9 +69,10 @@ public class ScanJobTests
     [Fact]
     public void ConnectReachesAScannedTrackerOnly()
     {
-        var lines = Run(Trackers.Phone(), "ScanBluetoothDevice []", $"ConnectBluetoothDeviceByUUID [\"{TrackerFiles.Act}\"]", "ConnectBluetoothDeviceByUUID [\"0c3d0000-0000-0000-0000-000000000009\"]");
+        var lines = Run(Trackers.Phone(), "ScanBluetoothDevice []", $"ConnectBluetoothDeviceByUUID [\"{TrackerFiles.Act}\"]", "ConnectBluetoothDeviceByUUID [\"0c3d0000-0000-0000-0000-000000000009\"]",
+            $"ConnectBluetoothDeviceByUUID [\"{TrackerFiles.Other}\"]");
         Assert.Contains($"CSReceiver.OnConnectSuccess(\"{TrackerFiles.Act}\")", lines);
-        Assert.Equal([8], Jobs.Codes(lines));
+        Assert.Equal([8, 10], Jobs.Codes(lines));
     }
 
     [Fact]
@@ -193,6 +194,13 @@ public class AllHistoryJobTests
 
     [Fact]
     public void SendAllHistoryCompressOrderReadsEveryStoredTracker() => FailedOnlyTheMockTracker(All("SendAllHistoryCompressOrder []"));
+
+    [Fact]
+    public void SendAllHistoryOrderWithNoStoredTrackerReportsNone()
+    {
+        var report = Args(Jobs.Line(Run(Trackers.Phone(), "SendAllHistoryOrder []"), "CSReceiver.OnMessageReceive"))[0];
+        Assert.Equal((0, 0), (report.GetProperty("SuccessCount").GetInt32(), report.GetProperty("AdditionalMessage").GetArrayLength()));
+    }
 }
 
 /// <summary>

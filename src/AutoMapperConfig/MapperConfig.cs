@@ -63,10 +63,11 @@ namespace TraceTrainerNet8.AutoMapperConfig
                 {
                     // This mutates the flattened copy; it spreads duplicate pairs half a second
                     // apart. Example: 10, 10, 11 becomes 10, 10.5, 11, which yields 5 steps and
-                    // then 5 steps.
+                    // then 5 steps. A larger gap after the pair keeps only the pair's second point.
                     mockLocations[i + 1].TimeCountFromDaySecond += 0.5;
                     mockResult.AddRange(GetInterPolation(mockLocations[i], mockLocations[i + 1]));
-                    if (i + 2 < mockLocations.Count)
+                    if (i + 2 < mockLocations.Count
+                        && mockLocations[i + 2].TimeCountFromDaySecond - mockLocations[i + 1].TimeCountFromDaySecond <= 1)
                     {
                         mockResult.AddRange(GetInterPolation(mockLocations[i + 1], mockLocations[i + 2]));
                     }

@@ -48,13 +48,14 @@ namespace TraceTrainerNet8.Commons
                         && double.TryParse(array[9], out BottomLeft_Longitude))
                     {
                         // 如果是橄榄球，则获取橄榄球球门信息
-                        if (mapType == (int)MapType.英式橄榄球 && array.Length >= 14)
+                        if (mapType == (int)MapType.英式橄榄球)
                         {
                             double rugbyTopGateX
                                 , rugbyTopGateY
                                 , rugbyBottomGateX
                                 , rugbyBottomGateY;
-                            if (double.TryParse(array[10], out rugbyTopGateX)
+                            if (array.Length >= 14
+                                && double.TryParse(array[10], out rugbyTopGateX)
                                 && double.TryParse(array[11], out rugbyTopGateY)
                                 && double.TryParse(array[12], out rugbyBottomGateX)
                                 && double.TryParse(array[13], out rugbyBottomGateY))

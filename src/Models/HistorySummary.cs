@@ -125,6 +125,7 @@ public class HistorySummary {
     if (UseRange.Length == 2) {
       int start = UseRange[0];
       int end = UseRange[1];
+      int wholeDuration = this.DurationSecond;
       // Trims the start by start% of the duration, e.g. 3600 s at 10 gives 360 s.
       if (start > 0) {
         // 1. 计算需要删除的时间长度（秒）
@@ -140,11 +141,10 @@ public class HistorySummary {
         }
         this.StartSecondFromDay = newStartTime;          
       }
-      // The end trim uses the duration left after the start trim, e.g. 3240 s at end 90 gives 324
-      // s.
+      // The end trim is also a share of the whole duration, e.g. 3600 s at end 90 gives 360 s.
       if (end < 100) {
         // 1. 计算需要删除的时间长度（秒）
-        int removeDuration = (int)(this.DurationSecond * ((100-end) / 100.0));
+        int removeDuration = (int)(wholeDuration * ((100-end) / 100.0));
         // 2. 更新总时长
         this.DurationSecond -= removeDuration;
         // 3. 更新结束时间（去掉后removeDuration秒）

@@ -514,7 +514,10 @@ namespace TraceTrainerNet8.Services
                 var raceList = await _dbService.ReadRaceList();
                 await OnDataReceive(ReceiveDataType.初始化, new object[] { memberList, deviceList, mapList, summaryList, raceList });
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                await OnDataReceive(ReceiveDataType.全局消息, new SimpleMessage(OperationCode.读取记录失败可能是设备内存不足或权限不足, ex.Message));
+            }
         }
 
         public async Task InitConfig()
@@ -1556,7 +1559,8 @@ namespace TraceTrainerNet8.Services
 
         /// <summary>
         /// Each auto run starts with a new report, the device index at 0 and every stored device as
-        /// the target. Only the first device is reached with a scan.
+        /// the target. Only the first device is reached with a scan. With no stored device the empty
+        /// report is sent at once.
         /// </summary>
         private async Task InitSendAllHistoryConfig(bool isUseCompress)
         {
@@ -1565,7 +1569,14 @@ namespace TraceTrainerNet8.Services
             _isAutoReciveAllHistoryUseCompress = isUseCompress;
             _waitForGetHistoryDeviceIndex = 0;
             this._waitForGetHistoryDeviceList = await _dbService.ReadBluetoothDeviceList();
-            await AutoGetAllHistoryFromOneDevice(true);
+            if (_waitForGetHistoryDeviceList.Count > 0)
+            {
+                await AutoGetAllHistoryFromOneDevice(true);
+            }
+            else
+            {
+                await FinishAutoGetAllHistoryFromDevice();
+            }
         }
 
         public async Task AutoGetAllHistoryFromOneDevice(bool useScan = false)

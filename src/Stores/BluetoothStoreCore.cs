@@ -185,6 +185,7 @@ public class BluetoothStoreCore : IBluetoothStore
             // Only the service lookup takes the 5000 ms token; the characteristic lookups and
             // StartUpdatesAsync have no timeout here.
             _service = await localDevice.GetServiceAsync(_serviceID, _scanForAedCts.Token);
+            if (_service == null) bGetServiceSuccess = false;
             if (_service != null)
             {
                 _notifyService = await _service.GetCharacteristicAsync(_notifyID);
@@ -562,8 +563,7 @@ public class BluetoothStoreCore : IBluetoothStore
 
     private async Task SendData(ReceiveDataType dataType, params object[] objects)
     {
-        // With no subscriber this awaits null and throws a NullReferenceException, so
-        // OnDataReceive must be set before scanning or connecting.
-        await OnDataReceive?.Invoke(dataType, objects);// 接收数据也必须做成事件模式，还有深思熟虑蓝牙的线程
+        // With no subscriber the data is dropped.
+        await (OnDataReceive?.Invoke(dataType, objects) ?? Task.CompletedTask);// 接收数据也必须做成事件模式，还有深思熟虑蓝牙的线程
     }
 }

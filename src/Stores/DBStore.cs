@@ -102,6 +102,6 @@ public class DBStore : IDBStore
         return (await Task.Run(() =>
         {
             return db.GetCollection(dbName).FindById(id);
-        })).ToString();
+        }))?.ToString();
     }
 }

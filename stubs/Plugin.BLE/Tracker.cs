@@ -35,6 +35,8 @@ namespace Plugin.BLE
         public int Rssi { get; set; }
         public int Power { get; set; }
         public double[] Position { get; set; } = [0, 0];
+        /// <summary>False: the device doesn't offer the trackers' service.</summary>
+        public bool Service { get; set; } = true;
         public List<TrackerRecord> Records { get; set; } = new();
     }
 
@@ -68,7 +70,7 @@ namespace Plugin.BLE
 
         public Task<IService> GetServiceAsync(Guid id, CancellationToken cancellationToken = default)
         {
-            return Task.FromResult<IService>(id == TrackerService.ServiceId ? _service : null);
+            return Task.FromResult<IService>(id == TrackerService.ServiceId && _info.Service ? _service : null);
         }
 
         /// <summary>

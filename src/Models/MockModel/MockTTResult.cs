@@ -18,14 +18,14 @@ namespace TraceTrainerNet8.Models.MockModel
         public MapInfo MockMap { get; set; } = new();
 
         /// <summary>
-        /// Clears the coordinates but not TotalDistance, so each recalculation adds to the previous
-        /// total.
+        /// Clears the coordinates and TotalDistance, so each recalculation sums the distance afresh.
         /// </summary>
         private async Task ReCalCoordinatePackage(MapInfo? mapInfo = null)
         {
             await Task.Run(() =>
             {
                 FixSimpleCoordinates.Clear();
+                TotalDistance = 0;
 
                 if (mapInfo == null || mapInfo.MapType == 4)
                 {
