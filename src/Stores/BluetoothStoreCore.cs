@@ -185,7 +185,6 @@ public class BluetoothStoreCore : IBluetoothStore
             // Only the service lookup takes the 5000 ms token; the characteristic lookups and
             // StartUpdatesAsync have no timeout here.
             _service = await localDevice.GetServiceAsync(_serviceID, _scanForAedCts.Token);
-            if (_service == null) bGetServiceSuccess = false;
             if (_service != null)
             {
                 _notifyService = await _service.GetCharacteristicAsync(_notifyID);
@@ -201,6 +200,10 @@ public class BluetoothStoreCore : IBluetoothStore
                 {
                     bGetServiceSuccess = false;
                 }
+            }
+            else
+            {
+                bGetServiceSuccess = false;
             }
 
             if (bGetServiceSuccess)
