@@ -27,48 +27,48 @@ namespace TraceTrainerNet8.Commons
         /// </summary>
         public static double GetSlantAngle(double x, double y)
         {
-            double dThreeone = 0;
+            double angle = 0;
 
             if (x > 0)
             {
-                dThreeone = Math.Atan(y / x);
+                angle = Math.Atan(y / x);
             }
             else if (x < 0)
             {
                 if (y >= 0)
                 {
-                    dThreeone = Math.Atan(y / x) + Math.PI;
+                    angle = Math.Atan(y / x) + Math.PI;
                 }
                 else
                 {
-                    dThreeone = Math.Atan(y / x) - Math.PI;
+                    angle = Math.Atan(y / x) - Math.PI;
                 }
             }
             else if (x == 0)
             {
                 if (y > 0)
                 {
-                    dThreeone = Math.PI / 2;
+                    angle = Math.PI / 2;
                 }
                 else if (y < 0)
                 {
-                    dThreeone = -Math.PI / 2;
+                    angle = -Math.PI / 2;
                 }
                 else
                 {
-                    dThreeone = 0;
+                    angle = 0;
                 }
             }
 
-            dThreeone -= Math.PI / 2;
+            angle -= Math.PI / 2;
             // Only the lower bound needs wrapping, since the shift moves values down. Example:
             // (−1, −0.1) is about −3.04 before the shift, −4.61 after it, and about 1.67 once
             // wrapped.
-            if (dThreeone < -Math.PI)
+            if (angle < -Math.PI)
             {
-                dThreeone += 2 * Math.PI;
+                angle += 2 * Math.PI;
             }
-            return dThreeone;
+            return angle;
         }
 
         /// <summary>
@@ -98,13 +98,13 @@ namespace TraceTrainerNet8.Commons
         public static SimpleCoordinate GetPointWithoutRotate<T>(T countPoint, SimpleLocation centerPoint)
             where T : ILocation
         {
-            var distanceLat = countPoint.Longitude - centerPoint.Longitude;
-            var distanceLon = countPoint.Latitude - centerPoint.Latitude;
+            var distanceLon = countPoint.Longitude - centerPoint.Longitude;
+            var distanceLat = countPoint.Latitude - centerPoint.Latitude;
             SimpleCoordinate result = new SimpleCoordinate()
             {
                 Unit = (int)MetaData.CoordinateUnit.米,
-                X = distanceLat * 111000 * Math.Cos((centerPoint.Latitude) * 2 * Math.PI / 360),
-                Y = distanceLon * 111000
+                X = distanceLon * 111000 * Math.Cos((centerPoint.Latitude) * 2 * Math.PI / 360),
+                Y = distanceLat * 111000
             };
             return result;
 

@@ -37,9 +37,9 @@ public class HistorySummary {
       // Converting a UTC-kind value from the UTC zone returns it unchanged.
       DateTime utcTime = TimeZoneInfo.ConvertTimeToUtc(utcDateTime, utcZone);
       // 3. 转换为东八区时间（核心修正逻辑，将UTC时间转换为本地时间（东八区），而非在UTC基础上强行调整1小时）
-      DateTime local8Time = TimeZoneInfo.ConvertTimeFromUtc(utcTime.AddSeconds(this.StartSecondFromDay), local);
+      DateTime localTime = TimeZoneInfo.ConvertTimeFromUtc(utcTime.AddSeconds(this.StartSecondFromDay), local);
         // 格式化输出结果
-      return local8Time.ToString("yyyy-MM-dd HH:mm:ss");
+      return localTime.ToString("yyyy-MM-dd HH:mm:ss");
     }
   }
 
@@ -167,14 +167,14 @@ public class HistorySummary {
       DateTime tempTime;
       DateTime todayTime = DateTime.Now;
       try{
-        int tempDay = startDayMonth % 100;
-        int tempMonth = startDayMonth / 100;
-        int today = todayTime.Month;
+        int month = startDayMonth % 100;
+        int day = startDayMonth / 100;
+        int todayMonth = todayTime.Month;
         int todayDay = todayTime.Day;
-        if(today <= tempDay && todayDay < tempMonth) {
-          tempTime = new DateTime(todayTime.Year - 1, tempDay, tempMonth);
+        if(todayMonth <= month && todayDay < day) {
+          tempTime = new DateTime(todayTime.Year - 1, month, day);
         }else {
-          tempTime = new DateTime(todayTime.Year, tempDay, tempMonth);
+          tempTime = new DateTime(todayTime.Year, month, day);
         }
         if(tempTime > todayTime) {
           tempTime = tempTime.AddYears(-1);

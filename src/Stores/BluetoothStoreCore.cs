@@ -25,7 +25,7 @@ public class BluetoothStoreCore : IBluetoothStore
     private readonly IBluetoothLE _currentBLE;
     private readonly IAdapter _currentAdapter;
     private const int SCAN_TIMEOUT = 4000;
-    private static CancellationTokenSource _scanForAedCts;
+    private static CancellationTokenSource _scanCts;
     private static CancellationTokenSource _timeOutCts;
     public event Func<ReceiveDataType, object[], Task> OnDataReceive;
 
@@ -108,14 +108,14 @@ public class BluetoothStoreCore : IBluetoothStore
 
         // The scan is cancelled after 5000 ms, shortly after the 4000 ms scan timeout, so the
         // timeout event normally fires first and delivers the device list.
-        _scanForAedCts = new CancellationTokenSource(5000);
+        _scanCts = new CancellationTokenSource(5000);
         try
         {
             _currentAdapter.DeviceDiscovered += _currentAdapter_DeviceDiscovered;
             _currentAdapter.ScanTimeoutElapsed += _currentAdapter_ScanTimeoutElapsed;
             _currentAdapter.ScanTimeout = SCAN_TIMEOUT;
             _currentAdapter.ScanMode = ScanMode.LowPower;
-            await _currentAdapter.StartScanningForDevicesAsync(null, null, false, _scanForAedCts.Token);
+            await _currentAdapter.StartScanningForDevicesAsync(null, null, false, _scanCts.Token);
         }
         catch (OperationCanceledException)
         {
@@ -160,10 +160,10 @@ public class BluetoothStoreCore : IBluetoothStore
         await SendData(ReceiveDataType.仅操作符, OperationCode.连接设备);
         var localDevice = _currentAdapter.DiscoveredDevices.FirstOrDefault(x => x.Id == guid);
         if (localDevice == null) throw new OperationCodeException(OperationCode.找不到设备可能是信号不好);
-        _scanForAedCts = new CancellationTokenSource(5000);
+        _scanCts = new CancellationTokenSource(5000);
         try
         {
-            await _currentAdapter.ConnectToDeviceAsync(localDevice, new ConnectParameters(false, true), _scanForAedCts.Token);
+            await _currentAdapter.ConnectToDeviceAsync(localDevice, new ConnectParameters(false, true), _scanCts.Token);
         }
         catch (Exception e)
         {
@@ -177,14 +177,14 @@ public class BluetoothStoreCore : IBluetoothStore
         var bGetServiceSuccess = true;
         var localDevice = _currentAdapter.ConnectedDevices.FirstOrDefault(x => x.Id == guid);
         if (localDevice == null) throw new OperationCodeException(OperationCode.找不到设备可能是信号不好);
-        _scanForAedCts = new CancellationTokenSource(5000);
+        _scanCts = new CancellationTokenSource(5000);
         _timeOutCts = new CancellationTokenSource();
         try
         {
             _timeOutCts.CancelAfter(10000);
             // Only the service lookup takes the 5000 ms token; the characteristic lookups and
             // StartUpdatesAsync have no timeout here.
-            _service = await localDevice.GetServiceAsync(_serviceID, _scanForAedCts.Token);
+            _service = await localDevice.GetServiceAsync(_serviceID, _scanCts.Token);
             if (_service != null)
             {
                 _notifyService = await _service.GetCharacteristicAsync(_notifyID);
@@ -335,44 +335,42 @@ public class BluetoothStoreCore : IBluetoothStore
             {
                 try
                 {
-                    var flag = true;
-                    var tempArg = packageBytes.Skip(1).ToArray();
-                    while (flag)
+                    var reading = true;
+                    var rest = packageBytes.Skip(1).ToArray();
+                    while (reading)
                     {
-                        // Summary records are 21 bytes each after the type byte: date, def, whm,
-                        // bpm (4 bytes each), shock count and max current (2 each), duration type
-                        // (1). A tail shorter than 21 bytes is ignored, and each full record is
-                        // sent as it is decoded.
-                        if (tempArg.Length >= 21)
+                        // Summary records are 21 bytes each after the type byte: day and month,
+                        // start time, 4 unused bytes and end time (4 bytes each), point count and
+                        // record id (2 each), file state (1). A tail shorter than 21 bytes is
+                        // ignored, and each full record is sent as it is decoded.
+                        if (rest.Length >= 21)
                         {
-                            var subbuff = tempArg.Take(21).ToArray();
-                            tempArg = tempArg.Skip(21).ToArray();
-                            byte[] date1 = new byte[4], def1 = new byte[4], whm1 = new byte[4], bpm1 = new byte[4];
-                            byte[] ShockCount1 = new byte[2], maxCurrent1 = new byte[2];
-                            byte[] durationType1 = new byte[1];
-                            Array.Copy(subbuff, 0, date1, 0, 4);
-                            Array.Copy(subbuff, 4, def1, 0, 4);
-                            Array.Copy(subbuff, 8, whm1, 0, 4);
-                            Array.Copy(subbuff, 12, bpm1, 0, 4);
-                            Array.Copy(subbuff, 16, ShockCount1, 0, 2);
-                            Array.Copy(subbuff, 18, maxCurrent1, 0, 2);
-                            Array.Copy(subbuff, 20, durationType1, 0, 1);
-                            var deviceUuid = e.Characteristic.Service.Device.Id;
-                            var chr = deviceUuid.ToString();
-                            var shockCount = ByteUtil.GetUint(ShockCount1);
-                            var maxCurrent = ByteUtil.GetUint(maxCurrent1);
-                            // def and bpm arrive as thousandths. Example: 72500 becomes 72.5.
-                            var def = ByteUtil.GetUint(def1) / 1000d;
-                            var bpm = ByteUtil.GetUint(bpm1) / 1000d;
-                            var date = ByteUtil.GetUint(date1);
-                            await SendData(ReceiveDataType.设备记录摘要, new HistorySummary(maxCurrent,
-                                durationType1[0],
-                                date, def, bpm,
-                                shockCount, chr));
+                            var summaryBytes = rest.Take(21).ToArray();
+                            rest = rest.Skip(21).ToArray();
+                            byte[] dayMonthBytes = new byte[4], startBytes = new byte[4], endBytes = new byte[4];
+                            byte[] pointCountBytes = new byte[2], idBytes = new byte[2];
+                            byte[] fileStateBytes = new byte[1];
+                            Array.Copy(summaryBytes, 0, dayMonthBytes, 0, 4);
+                            Array.Copy(summaryBytes, 4, startBytes, 0, 4);
+                            Array.Copy(summaryBytes, 12, endBytes, 0, 4);
+                            Array.Copy(summaryBytes, 16, pointCountBytes, 0, 2);
+                            Array.Copy(summaryBytes, 18, idBytes, 0, 2);
+                            Array.Copy(summaryBytes, 20, fileStateBytes, 0, 1);
+                            var uuid = e.Characteristic.Service.Device.Id.ToString();
+                            var pointCount = ByteUtil.GetUint(pointCountBytes);
+                            var idFromDevice = ByteUtil.GetUint(idBytes);
+                            // Start and end times arrive as milliseconds. Example: 72500 becomes 72.5.
+                            var startSecond = ByteUtil.GetUint(startBytes) / 1000d;
+                            var endSecond = ByteUtil.GetUint(endBytes) / 1000d;
+                            var dayMonth = ByteUtil.GetUint(dayMonthBytes);
+                            await SendData(ReceiveDataType.设备记录摘要, new HistorySummary(idFromDevice,
+                                fileStateBytes[0],
+                                dayMonth, startSecond, endSecond,
+                                pointCount, uuid));
                         }
                         else
                         {
-                            flag = false;
+                            reading = false;
                         }
                     }
                 }
@@ -393,23 +391,23 @@ public class BluetoothStoreCore : IBluetoothStore
 
                 try
                 {
-                    var flag = true;
+                    var reading = true;
                     var bytes = new byte[2];
                     Array.Copy(packageBytes, 1, bytes, 0, 2);
-                    var temp = packageBytes.Skip(3).ToArray();
+                    var rest = packageBytes.Skip(3).ToArray();
                     var dataPackageNo = ByteUtil.GetUint(bytes);
                     var historyPackage = new HistoryPackage(dataPackageNo);
-                    while (flag)
+                    while (reading)
                     {
                         // 现在是12，之前是10，查看蓝牙协议注意
-                        if (temp.Length >= 12)
+                        if (rest.Length >= 12)
                         {
-                            var arrTemp2 = temp.Take(12).ToArray();
-                            temp = temp.Skip(12).ToArray(); // 除去12个
+                            var pointBytes = rest.Take(12).ToArray();
+                            rest = rest.Skip(12).ToArray(); // 除去12个
                             byte[] time = new byte[4], x = new byte[4], y = new byte[4];
-                            Array.Copy(arrTemp2, 0, time, 0, 4);
-                            Array.Copy(arrTemp2, 4, x, 0, 4);
-                            Array.Copy(arrTemp2, 8, y, 0, 4);
+                            Array.Copy(pointBytes, 0, time, 0, 4);
+                            Array.Copy(pointBytes, 4, x, 0, 4);
+                            Array.Copy(pointBytes, 8, y, 0, 4);
                             var xInt = ByteUtil.GetInt(x);
                             // Each 12-byte record is time, x, y, 4 bytes each; any tail shorter
                             // than 12 bytes is dropped and ends the loop, which then sends the
@@ -425,7 +423,7 @@ public class BluetoothStoreCore : IBluetoothStore
                         }
                         else
                         {
-                            flag = false;
+                            reading = false;
                             await SendData(ReceiveDataType.历史数据包, dataPackageNo, historyPackage);
                         }
                     }
@@ -481,13 +479,13 @@ public class BluetoothStoreCore : IBluetoothStore
 
                 try
                 {
-                    var flag = true;
+                    var reading = true;
                     // Index 1 is the first point after the start point in the header.
                     var pointIndex = 1;
                     var historyPackage = new HistoryPackage(true);
-                    var tempArg = packageBytes.Skip(1).ToArray();
-                    var header = tempArg.Take(10).ToArray();
-                    tempArg = tempArg.Skip(10).ToArray();
+                    var rest = packageBytes.Skip(1).ToArray();
+                    var header = rest.Take(10).ToArray();
+                    rest = rest.Skip(10).ToArray();
                     byte[] startTime = new byte[2], latitude = new byte[4], longitude = new byte[4];
                     Array.Copy(header, 0, startTime, 0, 2);
                     Array.Copy(header, 2, latitude, 0, 4);
@@ -498,12 +496,12 @@ public class BluetoothStoreCore : IBluetoothStore
                     var nowLatitude = ByteUtil.GetInt(latitude);
                     var nowLongitude = ByteUtil.GetInt(longitude);
                     historyPackage.AddSimpleLocation(startLocation);
-                    while (flag)
+                    while (reading)
                     {
-                        if (tempArg.Length >= 2)
+                        if (rest.Length >= 2)
                         {
-                            var pair = tempArg.Take(2).ToArray();
-                            tempArg = tempArg.Skip(2).ToArray();
+                            var pair = rest.Take(2).ToArray();
+                            rest = rest.Skip(2).ToArray();
                             byte[] deltaX = new byte[1], deltaY = new byte[1];
                             Array.Copy(pair, 0, deltaX, 0, 1);
                             Array.Copy(pair, 1, deltaY, 0, 1);
@@ -532,7 +530,7 @@ public class BluetoothStoreCore : IBluetoothStore
                         }
                         else
                         {
-                            flag = false;
+                            reading = false;
                             await SendData(ReceiveDataType.增量历史数据包, historyPackage);
                         }
                     }
