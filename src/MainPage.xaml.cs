@@ -1,5 +1,6 @@
 using System.Text.Json;
 
+using TraceTrainerNet8.Commons;
 using TraceTrainerNet8.Services;
 using TraceTrainerNet8.Stores;
 
@@ -26,18 +27,18 @@ public partial class MainPage : ContentPage
 
     private void InitStatusBarStyle()
     {
-        int ThemeType = Preferences.Get("theme_type", 1);
+        int themeType = Preferences.Get(GlobalData.PREFERENCES_THEME_TYPE, (int)MetaData.StyleType.白);
 
         Color targetColor = Colors.WhiteSmoke;
         var targetStyle = StatusBarStyle.DarkContent;
 
-        switch (ThemeType)
+        switch (themeType)
         {
-            case 0:
+            case (int)MetaData.StyleType.黑:
                 targetColor = Colors.Black;
                 targetStyle = StatusBarStyle.LightContent;
                 break;
-            case 1:
+            case (int)MetaData.StyleType.白:
                 break;
         }
 

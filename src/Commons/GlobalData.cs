@@ -6,7 +6,7 @@ namespace TraceTrainerNet8.Commons
         /// Keys used for preferences storage; renaming one loses the stored setting.
         /// </summary>
         public const string PREFERENCES_THEME_TYPE  ="theme_type";
-        public const string PREFERENCES_LANGUAUE_TYPE  ="language_type";
+        public const string PREFERENCES_LANGUAGE_TYPE  ="language_type";
         public const string PREFERENCES_SPEED_UNIT  ="speed_unit";
         public const string PREFERENCES_SPEED_RULE  ="speed_rule";
         public const string PREFERENCES_SPEED_TIME  ="speed_time";

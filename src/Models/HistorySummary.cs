@@ -1,10 +1,11 @@
 using System.Text.Json.Serialization;
 using LiteDB;
+using TraceTrainerNet8.Commons;
 
 namespace TraceTrainerNet8.Models;
 
 /// <summary>
-/// FileState 2 is the only state for which the detailed constructor fills in the recording fields.
+/// FileState 已完成 is the only state for which the detailed constructor fills in the recording fields.
 /// </summary>
 public class HistorySummary {
   [JsonPropertyName("Id")]
@@ -17,7 +18,7 @@ public class HistorySummary {
   [JsonPropertyName("IdFromTTResult")]
   public int IdFromTTResult { get; set; }
   [JsonPropertyName("FileState")]
-  public int FileState { get; set; } = 2;    //2代表正常保存:1代表只记录了启动模式:0代表无有用数据
+  public int FileState { get; set; } = (int)MetaData.FileState.已完成;    //2代表正常保存:1代表只记录了启动模式:0代表无有用数据
   [JsonPropertyName("SyncDate")]
   private DateTime _syncDate = DateTime.Now;
   [JsonPropertyName("StartDate")]
@@ -87,7 +88,7 @@ public class HistorySummary {
   [JsonPropertyName("HistoryName")]
   public string? HistoryName { get; set; }="";
   [JsonPropertyName("RecordMap")]
-  public MapInfo? RecordMap { get; set; } = new MapInfo(){MapType = 4};
+  public MapInfo? RecordMap { get; set; } = new MapInfo(){MapType = (int)MetaData.MapType.未指定};
   /// <summary>
   /// Percent range [start, end] of the recording to use; it is not stored in the database.
   /// </summary>
@@ -99,7 +100,7 @@ public class HistorySummary {
   public HistorySummary(int idFromDevice, int fileState, int startDayMonth, double startSecond, double endSecond, int fileCount,string uuid) 
   {
     FileState = fileState;
-    if(fileState == 2) {
+    if(fileState == (int)MetaData.FileState.已完成) {
       IdFromDevice = idFromDevice;
       GPSInfoCount = fileCount;
       UUID = uuid;

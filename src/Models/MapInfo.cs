@@ -25,7 +25,7 @@ public class  MapInfo {
   [JsonPropertyName("MapName")]
   public string MapName { get; set; }="";
   [JsonPropertyName("MapType")]
-  public int MapType { get; set; } = 4;
+  public int MapType { get; set; } = (int)MetaData.MapType.未指定;
   [JsonPropertyName("RugbyTopGate")]
   public  SimpleLocation? RugbyTopGate { get; set; }
   [JsonPropertyName("RugbyBottomGate")]

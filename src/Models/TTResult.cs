@@ -217,9 +217,9 @@ namespace TraceTrainerNet8.Models
         {
             await Task.Run(() =>
             {
-                // MapType 4, or no map at all, means a mock map is derived from the points and
+                // MapType 未指定, or no map at all, means a mock map is derived from the points and
                 // kept in MockMap.
-                if (mapInfo == null || mapInfo.MapType == 4)
+                if (mapInfo == null || mapInfo.MapType == (int)MetaData.MapType.未指定)
                 {
                     mapInfo = MockUtil.GetMockMapInfo(tempLocations);
                     MockMap = mapInfo;
@@ -333,7 +333,7 @@ namespace TraceTrainerNet8.Models
 
                 // Outside mock maps, points more than 200 m from the map centre are dropped as
                 // drift.
-                if (mapInfo != null && mapInfo.MapType != 4)
+                if (mapInfo != null && mapInfo.MapType != (int)MetaData.MapType.未指定)
                 {
                     var centerLocation = mapInfo!.CenterPoint;
                     var errorDistance = 200;//公尺

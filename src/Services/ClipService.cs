@@ -24,9 +24,9 @@ namespace TraceTrainerNet8.Services
                 MapInfo mapInfo;
                 // The prefix marks AES hex data holding JSON; any other text is passed to ClipUtil
                 // for parsing.
-                if (str.StartsWith("mapInfo://"))
+                if (str.StartsWith(GlobalData.HEADER_MAPINFO))
                 {
-                    str = str.Substring("mapInfo://".Length);
+                    str = str.Substring(GlobalData.HEADER_MAPINFO.Length);
                     string jsonStr = AESHexUtil.Decrypt(str);
                     // A JSON literal null is reported as bad clipboard data; malformed JSON throws
                     // from the serializer instead.

@@ -288,9 +288,9 @@ namespace TraceTrainerNet8.Services
                         _timer.AutoReset = false;
                         _timer.Elapsed += async (sender, e) =>
                         {
-                            // Only summaries whose FileState is 2 go on to later steps. All others
+                            // Only summaries whose FileState is 已完成 go on to later steps. All others
                             // are dropped before the duplicate check.
-                            _currentDeviceSummary.RemoveAll(x => x.FileState != 2);
+                            _currentDeviceSummary.RemoveAll(x => x.FileState != (int)FileState.已完成);
                             var allSummary = await _dbService.ReadTTResultSummaryList();
                             // A device summary counts as already synced when the local store holds
                             // a summary with the same IdFromDevice and the same UUID. Both keys
@@ -524,12 +524,12 @@ namespace TraceTrainerNet8.Services
         {
             // The defaults are used when a key has never been saved. Stored ints are checked
             // against their enums below, so an out-of-range value falls back to a valid one.
-            var theme_type = Preferences.Get("theme_type", 1);
-            var language_type = Preferences.Get("language_type", 0);
-            var speed_unit = Preferences.Get("speed_unit", 1);
-            var speed_rule = Preferences.Get("speed_rule", 14d);
-            var speed_time = Preferences.Get("speed_time", 2);
-            var speed_acceleration = Preferences.Get("speed_acceleration", 0.3);
+            var theme_type = Preferences.Get(GlobalData.PREFERENCES_THEME_TYPE, (int)StyleType.白);
+            var language_type = Preferences.Get(GlobalData.PREFERENCES_LANGUAGE_TYPE, (int)LanguageType.跟随系统);
+            var speed_unit = Preferences.Get(GlobalData.PREFERENCES_SPEED_UNIT, (int)SpeedUnit.公里每小时);
+            var speed_rule = Preferences.Get(GlobalData.PREFERENCES_SPEED_RULE, 14d);
+            var speed_time = Preferences.Get(GlobalData.PREFERENCES_SPEED_TIME, 2);
+            var speed_acceleration = Preferences.Get(GlobalData.PREFERENCES_ACCELERATION, 0.3);
             theme_type = EnumValidator.GetValidEnumValue<StyleType>(theme_type);
             language_type = EnumValidator.GetValidEnumValue<LanguageType>(language_type);
             speed_unit = EnumValidator.GetValidEnumValue<SpeedUnit>(speed_unit);
@@ -551,10 +551,10 @@ namespace TraceTrainerNet8.Services
             string exMsg = null;
             try
             {
-                Preferences.Set("speed_rule", incomeConfig.SprintRule);
-                Preferences.Set("speed_unit", incomeConfig.SpeedUnitType);
-                Preferences.Set("speed_time", incomeConfig.SprintTime);
-                Preferences.Set("speed_acceleration", incomeConfig.Acceleration);
+                Preferences.Set(GlobalData.PREFERENCES_SPEED_RULE, incomeConfig.SprintRule);
+                Preferences.Set(GlobalData.PREFERENCES_SPEED_UNIT, incomeConfig.SpeedUnitType);
+                Preferences.Set(GlobalData.PREFERENCES_SPEED_TIME, incomeConfig.SprintTime);
+                Preferences.Set(GlobalData.PREFERENCES_ACCELERATION, incomeConfig.Acceleration);
             }
             catch (Exception ex)
             {
@@ -578,7 +578,7 @@ namespace TraceTrainerNet8.Services
             string exMsg = null;
             try
             {
-                Preferences.Set("speed_unit", speedUnit);
+                Preferences.Set(GlobalData.PREFERENCES_SPEED_UNIT, speedUnit);
             }
             catch (Exception ex)
             {
@@ -602,7 +602,7 @@ namespace TraceTrainerNet8.Services
             try
             {
                 // Language and theme are saved here without sending the config back to the page.
-                Preferences.Set("language_type", typeIndex);
+                Preferences.Set(GlobalData.PREFERENCES_LANGUAGE_TYPE, typeIndex);
             }
             catch (Exception ex)
             {
@@ -621,7 +621,7 @@ namespace TraceTrainerNet8.Services
             string exMsg = null;
             try
             {
-                Preferences.Set("theme_type", typeIndex);
+                Preferences.Set(GlobalData.PREFERENCES_THEME_TYPE, typeIndex);
             }
             catch (Exception ex)
             {
@@ -687,7 +687,7 @@ namespace TraceTrainerNet8.Services
                     var text = AESHexUtil.Encrypte(JsonSerializer.Serialize(mapInfo));
                     await Share.Default.RequestAsync(new ShareTextRequest
                     {
-                        Text = "mapInfo://" + text,
+                        Text = GlobalData.HEADER_MAPINFO + text,
                         Title = "MapInfo"
                     });
                 }

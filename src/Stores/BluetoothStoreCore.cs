@@ -29,11 +29,11 @@ public class BluetoothStoreCore : IBluetoothStore
     private static CancellationTokenSource _timeOutCts;
     public event Func<ReceiveDataType, object[], Task> OnDataReceive;
 
-    private readonly Guid _serviceID = Guid.Parse("6E400001-B5A3-F393-E0A9-E50E24DCCA9E");
+    private readonly Guid _serviceID = Guid.Parse(BluetoothRequestProtocols.SERVICE_ID);
 
-    private readonly Guid _notifyID = Guid.Parse("6E400003-B5A3-F393-E0A9-E50E24DCCA9E");
+    private readonly Guid _notifyID = Guid.Parse(BluetoothRequestProtocols.NOTIFY_ID);
 
-    private readonly Guid _writeID = Guid.Parse("6E400002-B5A3-F393-E0A9-E50E24DCCA9E");
+    private readonly Guid _writeID = Guid.Parse(BluetoothRequestProtocols.WRITE_ID);
 
     public BluetoothStoreCore()
     {
@@ -316,7 +316,7 @@ public class BluetoothStoreCore : IBluetoothStore
 
         switch (packageBytes[0])
         {
-            case 0x21: // 电量，主动发送  RECEIVE_COMMAND_POWER
+            case BluetoothRequestProtocols.RETURN_VERSION_POWER_GPSSTATE: // 电量，主动发送  RECEIVE_COMMAND_POWER
             {
                 // The 2-byte power value sits at offsets 2 and 3, so fewer than 4 bytes is
                 // ignored.
@@ -331,7 +331,7 @@ public class BluetoothStoreCore : IBluetoothStore
                 await SendPowerInfo(powerInfo, e.Characteristic.Service.Device.Id);
                 break;
             }
-            case 0x31: // 历史记录概述  RECEIVE_COMMAND_HISTORY_SUMMARY
+            case BluetoothRequestProtocols.RETURN_FILESUMMARY: // 历史记录概述  RECEIVE_COMMAND_HISTORY_SUMMARY
             {
                 try
                 {
@@ -381,7 +381,7 @@ public class BluetoothStoreCore : IBluetoothStore
 
                 break;
             }
-            case 0x33: // 详细历史记录  RECEIVE_COMMAND_HISTORY_PACKAGE
+            case BluetoothRequestProtocols.RETURN_PERSISTENT_GPS_DATA: // 详细历史记录  RECEIVE_COMMAND_HISTORY_PACKAGE
             {
                 // The 2-byte package number at offsets 1 and 2 needs at least 3 bytes.
                 if (packageBytes.Length < 3)
@@ -435,7 +435,7 @@ public class BluetoothStoreCore : IBluetoothStore
 
                 break;
             }
-            case 0x3B: // 当前坐标，主动发送  RECEIVE_COMMAND_RELATED_PATH_COORDINATE
+            case BluetoothRequestProtocols.RETURN_LATITUDE_LONGITUDE: // 当前坐标，主动发送  RECEIVE_COMMAND_RELATED_PATH_COORDINATE
             {
                 if (packageBytes.Length < 2)
                 {
@@ -467,7 +467,7 @@ public class BluetoothStoreCore : IBluetoothStore
 
                 break;
             }
-            case 0x43: // 增量历史数据包：起始点之后每2个byte是坐标增量
+            case BluetoothRequestProtocols.RETURN_PERSISTENT_GPS_DATA_COMPRESS: // 增量历史数据包：起始点之后每2个byte是坐标增量
             {
                 // One type byte plus a 10-byte header (2-byte start time, 4-byte latitude, 4-byte
                 // longitude) is the minimum; a package with only a header still sends the start

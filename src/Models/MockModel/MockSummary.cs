@@ -1,3 +1,5 @@
+using TraceTrainerNet8.Commons;
+
 namespace TraceTrainerNet8.Models.MockModel
 {
     public class MockSummary
@@ -32,8 +34,8 @@ namespace TraceTrainerNet8.Models.MockModel
         public string SyncDateFormat { get; set; }
 
         /// <summary>
-        /// MapType 4 is the mock map, so a new summary has its map derived from its own points.
+        /// MapType 未指定 is the mock map, so a new summary has its map derived from its own points.
         /// </summary>
-        public MapInfo RecordMap { get; set; } = new() { MapType = 4 };
+        public MapInfo RecordMap { get; set; } = new() { MapType = (int)MetaData.MapType.未指定 };
     }
 }

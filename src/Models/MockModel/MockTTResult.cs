@@ -27,7 +27,7 @@ namespace TraceTrainerNet8.Models.MockModel
                 FixSimpleCoordinates.Clear();
                 TotalDistance = 0;
 
-                if (mapInfo == null || mapInfo.MapType == 4)
+                if (mapInfo == null || mapInfo.MapType == (int)MetaData.MapType.未指定)
                 {
                     mapInfo = MockUtil.GetMockMapInfo(LocationPackages);
                     MockMap = mapInfo;
