@@ -24,34 +24,34 @@ namespace TraceTrainerNet8.Commons
         /// These are single opcode bytes, not arrays, presumably so the caller can append
         /// parameters after them.
         /// </summary>
-        public static readonly byte GET_GPS_DATA = (byte)(0x34);
+        public static readonly byte GET_GPS_DATA = 0x34;
 
-        public static readonly byte STOP_RECORDING = (byte)(0x36);
+        public static readonly byte STOP_RECORDING = 0x36;
 
-        public static readonly byte START_RECORDING = (byte)(0x38);
+        public static readonly byte START_RECORDING = 0x38;
 
         public static readonly byte[] GET_LATITUDE_LONGITUDE = new byte[] { 0x3A };
 
         public static readonly byte[] GET_CLEAR_HISTORY = new byte[] { 0xFE, 0xFE, 0xFE };
 
-        public const byte RETURN_VERSION_POWER_GPSSTATE = (byte)(0x21);
+        public const byte RETURN_VERSION_POWER_GPSSTATE = 0x21;
 
-        public const byte RETURN_FILESUMMARY = (byte)(0x31);
+        public const byte RETURN_FILESUMMARY = 0x31;
 
-        public const byte RETURN_PERSISTENT_GPS_DATA = (byte)(0x33);
+        public const byte RETURN_PERSISTENT_GPS_DATA = 0x33;
 
-        public const byte RETURN_PERSISTENT_GPS_DATA_ERROR = (byte)(0x32);
+        public const byte RETURN_PERSISTENT_GPS_DATA_ERROR = 0x32;
 
-        public const byte RETURN_PERSISTENT_GPS_DATA_COMPRESS = (byte)(0x43);
+        public const byte RETURN_PERSISTENT_GPS_DATA_COMPRESS = 0x43;
 
-        public const byte RETURN_GPS_DATA = (byte)(0x35);
+        public const byte RETURN_GPS_DATA = 0x35;
 
-        public const byte RETURN_GPS_DATA_ERROR = (byte)(0x34);
+        public const byte RETURN_GPS_DATA_ERROR = 0x34;
 
-        public const byte RETURN_STOP_RECORDING = (byte)(0x37);
+        public const byte RETURN_STOP_RECORDING = 0x37;
 
-        public const byte RETURN_START_RECORDING = (byte)(0x39);
+        public const byte RETURN_START_RECORDING = 0x39;
 
-        public const byte RETURN_LATITUDE_LONGITUDE = (byte)(0x3B);
+        public const byte RETURN_LATITUDE_LONGITUDE = 0x3B;
     }
 }

@@ -50,7 +50,7 @@ namespace TraceTrainerNet8.Commons
                     resultData = temp[0];
                     break;
                 case 2:
-                    resultData = (Int32)BitConverter.ToUInt16(temp);
+                    resultData = BitConverter.ToUInt16(temp);
                     break;
                 case 4:
                     resultData = (Int32)BitConverter.ToUInt32(temp);
@@ -89,7 +89,7 @@ namespace TraceTrainerNet8.Commons
                     resultData = BitConverter.ToInt16(temp);
                     break;
                 case 4:
-                    resultData = (Int32)BitConverter.ToInt32(temp);
+                    resultData = BitConverter.ToInt32(temp);
                     break;
             }
 

@@ -16,9 +16,7 @@ namespace TraceTrainerNet8.Commons
             double dx1 = tl.X - bl.X;
             double dx2 = tr.X - br.X;
 
-            double y = (GetSlantAngle(dx1, dy1) + GetSlantAngle(dx2, dy2)) / 2;
-
-            return y;
+            return (GetSlantAngle(dx1, dy1) + GetSlantAngle(dx2, dy2)) / 2;
         }
 
         /// <summary>

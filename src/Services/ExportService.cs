@@ -37,8 +37,7 @@ public class ExportService
 		// Rewind after flushing, or CopyToAsync starts at the end and writes an empty file.
 		stream.Seek(0, SeekOrigin.Begin);
 
-		var filename = fileName;
-		var file = Path.Combine(FileSystem.CacheDirectory, filename);
+		var file = Path.Combine(FileSystem.CacheDirectory, fileName);
 		// FileMode.Create overwrites any cached file with the same name.
 		using var fileStream = new FileStream(file, FileMode.Create, FileAccess.Write);
 		await stream.CopyToAsync(fileStream);
@@ -51,8 +50,7 @@ public class ExportService
 	{
 		var stream = await GetExcelTranscript(transcript, includeImgUrl);
 
-		var filename = fileName;
-		var file = Path.Combine(FileSystem.CacheDirectory, filename);
+		var file = Path.Combine(FileSystem.CacheDirectory, fileName);
 		using var fileStream = new FileStream(file, FileMode.Create, FileAccess.Write);
 		// Copies from the stream's current position, so the store must return it rewound.
 		await stream.CopyToAsync(fileStream);

@@ -156,14 +156,14 @@ namespace TraceTrainerNet8.Services
                 case ReceiveDataType.权限检查:
                     await MainThread.InvokeOnMainThreadAsync(async () =>
                     {
-                        await _hybridWebView.InvokeJsMethodAsync("CSReceiver.OnBluetoothPermissionCheck", [ (bool)(datas[0]) ]);
+                        await _hybridWebView.InvokeJsMethodAsync("CSReceiver.OnBluetoothPermissionCheck", [ datas[0] ]);
                     });
                     break;
 
                 case ReceiveDataType.蓝牙开关:
                     await MainThread.InvokeOnMainThreadAsync(async () =>
                     {
-                        await _hybridWebView.InvokeJsMethodAsync("CSReceiver.IsBlueToothEnable", [ (bool)(datas[0]) ]);
+                        await _hybridWebView.InvokeJsMethodAsync("CSReceiver.IsBlueToothEnable", [ datas[0] ]);
                     });
                     break;
 
@@ -255,7 +255,7 @@ namespace TraceTrainerNet8.Services
                 case ReceiveDataType.场地匹配结果:
                     await MainThread.InvokeOnMainThreadAsync(async () =>
                     {
-                        await _hybridWebView.InvokeJsMethodAsync("CSReceiver.MapMapResult", ((bool)datas[0]) );
+                        await _hybridWebView.InvokeJsMethodAsync("CSReceiver.MapMapResult", datas[0]);
                     });
                     break;
 
@@ -1375,8 +1375,7 @@ namespace TraceTrainerNet8.Services
             MemoryStream stream = null;
             try
             {
-                var excelStream = await _exportService.GetExcelTranscript(transcript, includeImgUrl);
-                stream = excelStream;
+                stream = await _exportService.GetExcelTranscript(transcript, includeImgUrl);
                 // The stream is handed to the picker as it was returned, and no position reset is
                 // done here.
                 await MainThread.InvokeOnMainThreadAsync(async () =>
@@ -1406,8 +1405,7 @@ namespace TraceTrainerNet8.Services
             MemoryStream stream = null;
             try
             {
-                var excelStream = await _exportService.GetExcelTranscript(transcripts, null);
-                stream = excelStream;
+                stream = await _exportService.GetExcelTranscript(transcripts, null);
                 await MainThread.InvokeOnMainThreadAsync(async () =>
                   {
                       await FileSaver.Default.SaveAsync("transcripts("+ DateTime.Now.ToString("MM-dd HH：mm")+").xls", stream);

@@ -190,7 +190,7 @@ namespace TraceTrainerNet8.Stores
                 // Each entry is expected to be a data URL; the payload after the first comma is
                 // decoded, so an entry without a comma or with invalid Base64 throws and fails the
                 // whole export.
-                if (includeImgUrl != null && includeImgUrl!= null && includeImgUrl.Length > 0)
+                if (includeImgUrl != null && includeImgUrl.Length > 0)
                 {
                     int dataIndex = 0;
                     int height = 10, width = 5;
