@@ -180,8 +180,8 @@ public class CommonRuleTests
     public void AesHexRoundTripsWithAFreshIvEachTime()
     {
         var text = "{\"MapName\":\"主场\"}";
-        var first = AESHexUtil.Encrypte(text);
-        var second = AESHexUtil.Encrypte(text);
+        var first = AESHexUtil.Encrypt(text);
+        var second = AESHexUtil.Encrypt(text);
 
         Assert.NotEqual(first, second);
         Assert.Matches("^[0-9a-f]+$", first);

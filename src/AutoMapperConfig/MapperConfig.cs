@@ -65,11 +65,11 @@ namespace TraceTrainerNet8.AutoMapperConfig
                     // apart. Example: 10, 10, 11 becomes 10, 10.5, 11, which yields 5 steps and
                     // then 5 steps. A larger gap after the pair keeps only the pair's second point.
                     mockLocations[i + 1].TimeCountFromDaySecond += 0.5;
-                    mockResult.AddRange(GetInterPolation(mockLocations[i], mockLocations[i + 1]));
+                    mockResult.AddRange(GetInterpolation(mockLocations[i], mockLocations[i + 1]));
                     if (i + 2 < mockLocations.Count
                         && mockLocations[i + 2].TimeCountFromDaySecond - mockLocations[i + 1].TimeCountFromDaySecond <= 1)
                     {
-                        mockResult.AddRange(GetInterPolation(mockLocations[i + 1], mockLocations[i + 2]));
+                        mockResult.AddRange(GetInterpolation(mockLocations[i + 1], mockLocations[i + 2]));
                     }
                     else
                     {
@@ -83,14 +83,14 @@ namespace TraceTrainerNet8.AutoMapperConfig
                 // branch and is dropped.
                 if (mockLocations[i + 1].TimeCountFromDaySecond - mockLocations[i].TimeCountFromDaySecond == 1)
                 {
-                    mockResult.AddRange(GetInterPolation(mockLocations[i], mockLocations[i + 1]));
+                    mockResult.AddRange(GetInterpolation(mockLocations[i], mockLocations[i + 1]));
                 }
             }
 
             return mockResult.OrderBy(loc => loc.TimeCountFromDaySecond).ToList();
         }
 
-        private List<MockLocation> GetInterPolation(MockLocation mockLocation1, MockLocation mockLocation2)
+        private List<MockLocation> GetInterpolation(MockLocation mockLocation1, MockLocation mockLocation2)
         {
             List<MockLocation> mockLocations = new List<MockLocation>();
             // Example: a gap of 0.5 s gives 5 points at 0.1 s steps. The end point is excluded and
@@ -154,11 +154,11 @@ namespace TraceTrainerNet8.AutoMapperConfig
                     SessionSubDetailDTO first = item.SubSessions.FirstOrDefault();
                     if (first != null)
                     {
-                        foreach (var song in item.SubSessions)
+                        foreach (var subSession in item.SubSessions)
                         {
                             // Seconds from the earliest sub-session, truncated toward zero; the
                             // first one is always 0.
-                            song.SecondIndex = (int)(song.CreateDate - first.CreateDate).TotalSeconds;
+                            subSession.SecondIndex = (int)(subSession.CreateDate - first.CreateDate).TotalSeconds;
                         }
                     }
                 }

@@ -39,7 +39,7 @@ namespace TraceTrainerNet8.Commons
 
         private const string KEY = "YOUR_AES_KEY_16B";
 
-        public static string Encrypte(string plainText)
+        public static string Encrypt(string plainText)
         {
             using Aes aesAlg = Aes.Create();
 

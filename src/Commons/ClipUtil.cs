@@ -18,14 +18,14 @@ namespace TraceTrainerNet8.Commons
         public static MapInfo ConvertMapInfo(string mapInfoString)
         {
             MapInfo mapInfo = new();
-            bool flag = true;
+            bool isValid = true;
             // Splitting on commas means a name that contains a comma shifts every later field and
             // fails parsing.
-            string[] array = mapInfoString.Split(',');
-            if (array.Length >= 10)
+            string[] fields = mapInfoString.Split(',');
+            if (fields.Length >= 10)
             {
                 int mapType;
-                if (int.TryParse(array[0], out mapType))
+                if (int.TryParse(fields[0], out mapType))
                 {
                     double TopLeft_Latitude
                         , TopLeft_Longitude
@@ -38,14 +38,14 @@ namespace TraceTrainerNet8.Commons
                     // Order is fixed: TL, TR, BR, BL. Each corner is latitude first, then
                     // longitude. TryParse uses the current culture, so a decimal comma locale can
                     // also break parsing.
-                    if (double.TryParse(array[2], out TopLeft_Latitude)
-                        && double.TryParse(array[3], out TopLeft_Longitude)
-                        && double.TryParse(array[4], out TopRight_Latitude)
-                        && double.TryParse(array[5], out TopRight_Longitude)
-                        && double.TryParse(array[6], out BottomRight_Latitude)
-                        && double.TryParse(array[7], out BottomRight_Longitude)
-                        && double.TryParse(array[8], out BottomLeft_Latitude)
-                        && double.TryParse(array[9], out BottomLeft_Longitude))
+                    if (double.TryParse(fields[2], out TopLeft_Latitude)
+                        && double.TryParse(fields[3], out TopLeft_Longitude)
+                        && double.TryParse(fields[4], out TopRight_Latitude)
+                        && double.TryParse(fields[5], out TopRight_Longitude)
+                        && double.TryParse(fields[6], out BottomRight_Latitude)
+                        && double.TryParse(fields[7], out BottomRight_Longitude)
+                        && double.TryParse(fields[8], out BottomLeft_Latitude)
+                        && double.TryParse(fields[9], out BottomLeft_Longitude))
                     {
                         // 如果是橄榄球，则获取橄榄球球门信息
                         if (mapType == (int)MapType.英式橄榄球)
@@ -54,15 +54,15 @@ namespace TraceTrainerNet8.Commons
                                 , rugbyTopGateY
                                 , rugbyBottomGateX
                                 , rugbyBottomGateY;
-                            if (array.Length >= 14
-                                && double.TryParse(array[10], out rugbyTopGateX)
-                                && double.TryParse(array[11], out rugbyTopGateY)
-                                && double.TryParse(array[12], out rugbyBottomGateX)
-                                && double.TryParse(array[13], out rugbyBottomGateY))
+                            if (fields.Length >= 14
+                                && double.TryParse(fields[10], out rugbyTopGateX)
+                                && double.TryParse(fields[11], out rugbyTopGateY)
+                                && double.TryParse(fields[12], out rugbyBottomGateX)
+                                && double.TryParse(fields[13], out rugbyBottomGateY))
                             {
                                 mapInfo = new MapInfo
                                 {
-                                    MapName = array[1],
+                                    MapName = fields[1],
                                     MapType = mapType,
                                     TopLeft = new SimpleLocation(TopLeft_Latitude, TopLeft_Longitude),
                                     TopRight = new SimpleLocation(TopRight_Latitude, TopRight_Longitude),
@@ -74,14 +74,14 @@ namespace TraceTrainerNet8.Commons
                             }
                             else
                             {
-                                flag = false;
+                                isValid = false;
                             }
                         }
                         else
                         {
                             mapInfo = new MapInfo
                             {
-                                MapName = array[1],
+                                MapName = fields[1],
                                 MapType = mapType,
                                 TopLeft = new SimpleLocation(TopLeft_Latitude, TopLeft_Longitude),
                                 TopRight = new SimpleLocation(TopRight_Latitude, TopRight_Longitude),
@@ -92,20 +92,20 @@ namespace TraceTrainerNet8.Commons
                     }
                     else
                     {
-                        flag = false;
+                        isValid = false;
                     }
                 }
                 else
                 {
-                    flag = false;
+                    isValid = false;
                 }
             }
             else
             {
-                flag = false;
+                isValid = false;
             }
-            // Every failure path only clears the flag, so all of them end in this single throw.
-            if (!flag)
+            // Every failure path only clears isValid, so all of them end in this single throw.
+            if (!isValid)
             {
                 throw new OperationCodeException(OperationCode.剪贴板数据错误);
             }

@@ -73,14 +73,14 @@ namespace TraceTrainerNet8.Commons
         /// Converts a position to metres relative to centerPoint, then rotates it by −rotateAngle
         /// so that the field's slant is removed.
         /// </summary>
-        public static SimpleCoordinate GetRotatePoint<T>(T countPoint, SimpleLocation centerPoint, double rotateAngle)
+        public static SimpleCoordinate GetRotatePoint<T>(T point, SimpleLocation centerPoint, double rotateAngle)
             where T : ILocation
         {
             SimpleCoordinate destCoordinate = new SimpleCoordinate()
             {
                 Unit = (int)MetaData.CoordinateUnit.米,
             };
-            var distancePoint = GetPointWithoutRotate(countPoint, centerPoint);
+            var distancePoint = GetPointWithoutRotate(point, centerPoint);
             destCoordinate.X = Math.Cos(-rotateAngle) * distancePoint.X
                    - Math.Sin(-rotateAngle) * distancePoint.Y;
             destCoordinate.Y = Math.Sin(-rotateAngle) * distancePoint.X
@@ -93,11 +93,11 @@ namespace TraceTrainerNet8.Commons
         /// cos(latitude) of the centre. X is east and Y is north. Example: at latitude 60°, 0.001°
         /// of longitude gives X ≈ 55.5 m.
         /// </summary>
-        public static SimpleCoordinate GetPointWithoutRotate<T>(T countPoint, SimpleLocation centerPoint)
+        public static SimpleCoordinate GetPointWithoutRotate<T>(T point, SimpleLocation centerPoint)
             where T : ILocation
         {
-            var distanceLon = countPoint.Longitude - centerPoint.Longitude;
-            var distanceLat = countPoint.Latitude - centerPoint.Latitude;
+            var distanceLon = point.Longitude - centerPoint.Longitude;
+            var distanceLat = point.Latitude - centerPoint.Latitude;
             SimpleCoordinate result = new SimpleCoordinate()
             {
                 Unit = (int)MetaData.CoordinateUnit.米,

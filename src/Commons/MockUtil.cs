@@ -8,13 +8,13 @@ namespace TraceTrainerNet8.Commons
         /// Builds an axis-aligned outline from the bounding box of the positions, with north at the
         /// top. Throws on an empty list.
         /// </summary>
-        public static MapInfo GetMockMapInfo<T>(List<T> tempLocations) where T : ILocation
+        public static MapInfo GetMockMapInfo<T>(List<T> locations) where T : ILocation
         {
             // 获取最小和最大纬度和经度
-            double minLatitude = tempLocations.Min(x => x.Latitude);
-            double minLongitude = tempLocations.Min(x => x.Longitude);
-            double maxLatitude = tempLocations.Max(x => x.Latitude);
-            double maxLongitude = tempLocations.Max(x => x.Longitude);
+            double minLatitude = locations.Min(x => x.Latitude);
+            double minLongitude = locations.Min(x => x.Longitude);
+            double maxLatitude = locations.Max(x => x.Latitude);
+            double maxLongitude = locations.Max(x => x.Longitude);
 
             // 创建左上角和右下角的SimpleLocation
             SimpleLocation topLeftLocation = new SimpleLocation(maxLatitude, minLongitude);

@@ -5,11 +5,11 @@ namespace TraceTrainerNet8.Commons
         /// <summary>
         /// The value goes straight to Thread.Sleep, which reads it as milliseconds.
         /// </summary>
-        public static async Task DelayFunc(int secondTime)
+        public static async Task DelayFunc(int milliseconds)
         {
             await Task.Run(() =>
             {
-                Thread.Sleep(secondTime);
+                Thread.Sleep(milliseconds);
             });
         }
     }

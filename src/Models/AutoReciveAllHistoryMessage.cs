@@ -2,10 +2,9 @@ using System.Text.Json.Serialization;
 
 namespace TraceTrainerNet8.Models;
 /// <summary>
-/// The type parameter shadows the DeviceTransmissionState model, so any element type can be
-/// carried; the list is serialized as-is.
+/// Any element type can be carried; the list is serialized as-is.
 /// </summary>
-public class AutoReciveAllHistoryMessage<DeviceTransmissionState> : IMessage<DeviceTransmissionState>
+public class AutoReciveAllHistoryMessage<T> : IMessage<T>
 {
   [JsonPropertyName("MessageType")]
   public int MessageType { get; set; }
@@ -16,7 +15,7 @@ public class AutoReciveAllHistoryMessage<DeviceTransmissionState> : IMessage<Dev
   [JsonPropertyName("SuccessCount")]
   public int SuccessCount { get; set; }
   [JsonPropertyName("AdditionalMessage")]
-  public List<DeviceTransmissionState> AdditionalMessage { get; set; } = new();
+  public List<T> AdditionalMessage { get; set; } = new();
   public AutoReciveAllHistoryMessage()
   {
   }
@@ -24,7 +23,7 @@ public class AutoReciveAllHistoryMessage<DeviceTransmissionState> : IMessage<Dev
   /// <summary>
   /// Appends without de-duplication, so the same device can appear more than once.
   /// </summary>
-  public void AddDeviceState(DeviceTransmissionState state)
+  public void AddDeviceState(T state)
     {
         AdditionalMessage.Add(state);
     }

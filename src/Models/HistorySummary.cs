@@ -165,7 +165,7 @@ public class HistorySummary {
     /// future move back one year.
     /// </summary>
     private DateTime GetDateByCalDayMonth(int startDayMonth) {
-      DateTime tempTime;
+      DateTime date;
       DateTime todayTime = DateTime.Now;
       try{
         int month = startDayMonth % 100;
@@ -173,17 +173,17 @@ public class HistorySummary {
         int todayMonth = todayTime.Month;
         int todayDay = todayTime.Day;
         if(todayMonth <= month && todayDay < day) {
-          tempTime = new DateTime(todayTime.Year - 1, month, day);
+          date = new DateTime(todayTime.Year - 1, month, day);
         }else {
-          tempTime = new DateTime(todayTime.Year, month, day);
+          date = new DateTime(todayTime.Year, month, day);
         }
-        if(tempTime > todayTime) {
-          tempTime = tempTime.AddYears(-1);
+        if(date > todayTime) {
+          date = date.AddYears(-1);
         }
       }catch(Exception) {
-        tempTime = DateTime.Now;
+        date = DateTime.Now;
       }
-      return tempTime;
+      return date;
     }
     #endregion
 }

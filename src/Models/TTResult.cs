@@ -172,19 +172,19 @@ namespace TraceTrainerNet8.Models
                         memberProfile.Speed = 100;
                     }
 
-                    var agilityCountTemp = (agilityCount / FixSimpleCoordinates.Count);
+                    var agilityRatio = (agilityCount / FixSimpleCoordinates.Count);
                     // Agility is the turn ratio scaled by 5000 and capped at 100. A 2% turn ratio
                     // already gives 100.
-                    memberProfile.Agility = Math.Round(agilityCountTemp * 5000, 1);
+                    memberProfile.Agility = Math.Round(agilityRatio * 5000, 1);
 
                     if (memberProfile.Agility > 100)
                     {
                         memberProfile.Agility = 100;
                     }
 
-                    var attackDefenseTemp = 100 / (attackCount + defenseCount);
-                    memberProfile.Attack = Math.Round(attackCount * attackDefenseTemp, 0);
-                    memberProfile.Defense = Math.Round(defenseCount * attackDefenseTemp, 0);
+                    var percentPerCount = 100 / (attackCount + defenseCount);
+                    memberProfile.Attack = Math.Round(attackCount * percentPerCount, 0);
+                    memberProfile.Defense = Math.Round(defenseCount * percentPerCount, 0);
 
                     // Intensity is total distance as a percentage of 10 km, capped at 100. For
                     // example, 2500 m gives 25.
@@ -213,7 +213,7 @@ namespace TraceTrainerNet8.Models
         /// Appends to FixSimpleCoordinates and TotalDistance without clearing them, so calling it
         /// twice doubles both.
         /// </summary>
-        private async Task CalCoordinatePackage(List<SimpleLocation> tempLocations, MapInfo? mapInfo = null)
+        private async Task CalCoordinatePackage(List<SimpleLocation> locations, MapInfo? mapInfo = null)
         {
             await Task.Run(() =>
             {
@@ -221,19 +221,19 @@ namespace TraceTrainerNet8.Models
                 // kept in MockMap.
                 if (mapInfo == null || mapInfo.MapType == (int)MetaData.MapType.未指定)
                 {
-                    mapInfo = MockUtil.GetMockMapInfo(tempLocations);
+                    mapInfo = MockUtil.GetMockMapInfo(locations);
                     MockMap = mapInfo;
                 }
 
-                for (var i = 0; i < tempLocations.Count; i++)
+                for (var i = 0; i < locations.Count; i++)
                 {
-                    SimpleCoordinate current = MathUtil.GetRotatePoint(tempLocations[i], mapInfo.CenterPoint, mapInfo.MapSlantAngle);
+                    SimpleCoordinate current = MathUtil.GetRotatePoint(locations[i], mapInfo.CenterPoint, mapInfo.MapSlantAngle);
 
                     if (i >= 1)
                     {
                         // The step distance in metres is taken from the raw latitude and
                         // longitude, not from the rotated coordinates.
-                        var distance = Microsoft.Maui.Devices.Sensors.Location.CalculateDistance(tempLocations[i].MauiLocation, tempLocations[i - 1].MauiLocation, Microsoft.Maui.Devices.Sensors.DistanceUnits.Kilometers) * 1000;
+                        var distance = Microsoft.Maui.Devices.Sensors.Location.CalculateDistance(locations[i].MauiLocation, locations[i - 1].MauiLocation, Microsoft.Maui.Devices.Sensors.DistanceUnits.Kilometers) * 1000;
                         TotalDistance += distance;
                         current.DistanceToPrevious = distance;
                     }
@@ -253,9 +253,9 @@ namespace TraceTrainerNet8.Models
         /// </summary>
         public async Task SetMapAndMemberInfoAndFixTime(int[] useRange, double startSecondFromDay, double endSecondFromDay, MapInfo? mapInfo = null, Member? member = null)
         {
-            List<SimpleLocation> tempList = await FixSimpleLocation(useRange, startSecondFromDay, endSecondFromDay, mapInfo);
+            List<SimpleLocation> fixedLocations = await FixSimpleLocation(useRange, startSecondFromDay, endSecondFromDay, mapInfo);
 
-            await CalCoordinatePackage(tempList, mapInfo);
+            await CalCoordinatePackage(fixedLocations, mapInfo);
 
             await SetMemberProfile(member);
         }
@@ -355,11 +355,11 @@ namespace TraceTrainerNet8.Models
                     if (lastTime - firstTime > 1)
                     {
                         var insertCount = 0;
-                        var firstTimeOne = false;
+                        var isFirstTimeSingle = false;
                         if (wholeLocations.Count(x => x.TimeCountFromDaySecond == firstTime) == 1)
                         {
                             insertCount++;
-                            firstTimeOne = true;
+                            isFirstTimeSingle = true;
                         }
 
                         if (wholeLocations.Count(x => x.TimeCountFromDaySecond == lastTime) == 1)
@@ -377,23 +377,23 @@ namespace TraceTrainerNet8.Models
 
                         for (var j = 0; j < insertCount; j++)
                         {
-                            SimpleLocation temp = new();
-                            temp.Latitude = wholeLocations[i].Latitude + (latitudeIncrease * (j + 1));
-                            temp.Longitude = wholeLocations[i].Longitude + (longitudeIncrease * (j + 1));
+                            SimpleLocation inserted = new();
+                            inserted.Latitude = wholeLocations[i].Latitude + (latitudeIncrease * (j + 1));
+                            inserted.Longitude = wholeLocations[i].Longitude + (longitudeIncrease * (j + 1));
 
-                            if (firstTimeOne)
+                            if (isFirstTimeSingle)
                             {
                                 // The time is (2t + k)/2, truncated to whole seconds, so inserted
                                 // points step by half a second.
-                                temp.TimeCountFromDaySecond = (int)((((wholeLocations[i].TimeCountFromDaySecond) * 2d) + (j + 1)) / 2d);
+                                inserted.TimeCountFromDaySecond = (int)((((wholeLocations[i].TimeCountFromDaySecond) * 2d) + (j + 1)) / 2d);
                             }
                             else
                             {
-                                temp.TimeCountFromDaySecond = (int)((((wholeLocations[i].TimeCountFromDaySecond) * 2d) + (j + 2)) / 2d);
+                                inserted.TimeCountFromDaySecond = (int)((((wholeLocations[i].TimeCountFromDaySecond) * 2d) + (j + 2)) / 2d);
                             }
 
 
-                            fixLocations.Add(temp);
+                            fixLocations.Add(inserted);
                         }
                     }
                     else if (i - 1 >= 0 && wholeLocations[i - 1].TimeCountFromDaySecond != firstTime && i + 1 < wholeLocations.Count && wholeLocations[i + 1].TimeCountFromDaySecond != firstTime)

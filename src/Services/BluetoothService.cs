@@ -56,10 +56,10 @@ namespace TraceTrainerNet8.Services
             await BluetoothStore.GetBluetoothServiceAsync(guid);
         }
 
-        public async Task SendOrder(byte[] bluetoothRequestProtocols)
+        public async Task SendOrder(byte[] order)
         {
             await TimeDelayUtil.DelayFunc(100);
-            await BluetoothStore.SendDataAsync(bluetoothRequestProtocols);
+            await BluetoothStore.SendDataAsync(order);
         }
 
 

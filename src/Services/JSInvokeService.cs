@@ -351,15 +351,15 @@ namespace TraceTrainerNet8.Services
                     // PackageCount. For example, with PackageCount 20, index 9 gives 10 / 20 * 100
                     // = 50, and index 19 gives 100, which finishes the record. The cast truncates,
                     // so 2 of 3 packages shows 66, not 67.
-                    int process = (int)((currentHistoryCount + 1) / (double)_waitForGetTTResultList[_waitForGetTTResultIndex].PackageCount * 100);
+                    int progress = (int)((currentHistoryCount + 1) / (double)_waitForGetTTResultList[_waitForGetTTResultIndex].PackageCount * 100);
                     string header = (_waitForGetTTResultIndex + 1) + "";
                     if (_isReceiveAllSummary)
                     {
                         header = $"({_waitForGetHistoryDeviceIndex}/{_waitForGetHistoryDeviceList.Count}){header}";
                     }
-                    await OnDataReceive(ReceiveDataType.进度提示, header + ":" + process.ToString() + "%");
+                    await OnDataReceive(ReceiveDataType.进度提示, header + ":" + progress.ToString() + "%");
                     //如果传输完成
-                    if (process >= 100)
+                    if (progress >= 100)
                     {
                         // The timeout is stopped before the database writes. Otherwise a slow save
                         // could let BluetoothTimeOut clear _waitForGetTTResultList while the code
@@ -403,15 +403,15 @@ namespace TraceTrainerNet8.Services
                     // example, 250 points of an expected GPSInfoCount of 500 gives 50. The record
                     // counts as done once the received count reaches or passes the summary's
                     // count.
-                    int process2 = (int)((double)currentGpsCount / _waitForGetTTResultList[_waitForGetTTResultIndex].GPSInfoCount * 100);
-                    string header2 = (_waitForGetTTResultIndex + 1) + "";
+                    int compressedProgress = (int)((double)currentGpsCount / _waitForGetTTResultList[_waitForGetTTResultIndex].GPSInfoCount * 100);
+                    string compressedHeader = (_waitForGetTTResultIndex + 1) + "";
                     if (_isReceiveAllSummary)
                     {
-                        header2 = $"({_waitForGetHistoryDeviceIndex}/{_waitForGetHistoryDeviceList.Count}){header2}";
+                        compressedHeader = $"({_waitForGetHistoryDeviceIndex}/{_waitForGetHistoryDeviceList.Count}){compressedHeader}";
                     }
-                    await OnDataReceive(ReceiveDataType.进度提示, header2 + ":" + process2.ToString() + "%");
+                    await OnDataReceive(ReceiveDataType.进度提示, compressedHeader + ":" + compressedProgress.ToString() + "%");
                     //如果传输完成
-                    if (process2 >= 100)
+                    if (compressedProgress >= 100)
                     {
                         DisposeBluetoothTimer();
                         //存储DB
@@ -533,7 +533,7 @@ namespace TraceTrainerNet8.Services
             theme_type = EnumValidator.GetValidEnumValue<StyleType>(theme_type);
             language_type = EnumValidator.GetValidEnumValue<LanguageType>(language_type);
             speed_unit = EnumValidator.GetValidEnumValue<SpeedUnit>(speed_unit);
-            SystemConfig sd = new SystemConfig
+            SystemConfig systemConfig = new SystemConfig
             {
                 Language = language_type,
                 Style = theme_type,
@@ -542,7 +542,7 @@ namespace TraceTrainerNet8.Services
                 SprintTime = speed_time,
                 Acceleration = speed_acceleration,
             };
-            await OnDataReceive(ReceiveDataType.系统配置, sd);
+            await OnDataReceive(ReceiveDataType.系统配置, systemConfig);
         }
 
         public async Task ModifySystemConfig(SystemConfig incomeConfig)
@@ -684,7 +684,7 @@ namespace TraceTrainerNet8.Services
                     // The id is set to 0 before export, so the map is stored as a new record when
                     // it is imported.
                     mapInfo.Id = 0;
-                    var text = AESHexUtil.Encrypte(JsonSerializer.Serialize(mapInfo));
+                    var text = AESHexUtil.Encrypt(JsonSerializer.Serialize(mapInfo));
                     await Share.Default.RequestAsync(new ShareTextRequest
                     {
                         Text = GlobalData.HEADER_MAPINFO + text,
@@ -1065,8 +1065,8 @@ namespace TraceTrainerNet8.Services
                     // is sent in both cases.
                     if (isMap)
                     {
-                        var historySummeryList = await _dbService.ReadTTResultSummaryList();
-                        await OnDataReceive(ReceiveDataType.DB记录摘要, historySummeryList);
+                        var historySummaryList = await _dbService.ReadTTResultSummaryList();
+                        await OnDataReceive(ReceiveDataType.DB记录摘要, historySummaryList);
                     }
                     await OnDataReceive(ReceiveDataType.场地匹配结果, isMap);
                 }
@@ -1090,8 +1090,8 @@ namespace TraceTrainerNet8.Services
             {
                 if (code == OperationCode.成功)
                 {
-                    var historySummeryList = await _dbService.ReadTTResultSummaryList();
-                    await OnDataReceive(ReceiveDataType.DB记录摘要, historySummeryList);
+                    var historySummaryList = await _dbService.ReadTTResultSummaryList();
+                    await OnDataReceive(ReceiveDataType.DB记录摘要, historySummaryList);
                 }
                 else
                 {
@@ -1109,7 +1109,7 @@ namespace TraceTrainerNet8.Services
                 var list = await _dbService.ReadRaceList();
                 // A record cannot be deleted while any session of any race lists it in its
                 // HistoryList.
-                if(list.Exists(session => session.Sessions.Exists(x => x.HistoryList.Exists(y=>y.IdFromSummary == summary.Id))))
+                if(list.Exists(race => race.Sessions.Exists(x => x.HistoryList.Exists(y=>y.IdFromSummary == summary.Id))))
                 {
                     throw new OperationCodeException(OperationCode.无法删除已经加入战术的记录);
                 }
@@ -1128,8 +1128,8 @@ namespace TraceTrainerNet8.Services
             {
                 if (code == OperationCode.成功)
                 {
-                    var historySummeryList = await _dbService.ReadTTResultSummaryList();
-                    await OnDataReceive(ReceiveDataType.DB记录摘要, historySummeryList);
+                    var historySummaryList = await _dbService.ReadTTResultSummaryList();
+                    await OnDataReceive(ReceiveDataType.DB记录摘要, historySummaryList);
                 }
                 else
                 {
@@ -1304,7 +1304,7 @@ namespace TraceTrainerNet8.Services
             }
         }
 
-        public async Task ShareDetailResultImg(string imgDateUrl)
+        public async Task ShareDetailResultImg(string imgDataUrl)
         {
             var code = OperationCode.成功;
             string exMsg = null;
@@ -1313,8 +1313,8 @@ namespace TraceTrainerNet8.Services
                 // This keeps the part after the first comma of a data URL, which is the base64
                 // payload. Input with no comma throws IndexOutOfRange, and that is reported as a
                 // share failure.
-                string readdata_short = imgDateUrl.Split(",".ToCharArray())[1];   // "data:image/png";base64,
-                var imgBytes = Convert.FromBase64String(readdata_short);
+                string base64Data = imgDataUrl.Split(",".ToCharArray())[1];   // "data:image/png";base64,
+                var imgBytes = Convert.FromBase64String(base64Data);
                 var path = Path.Combine(FileSystem.CacheDirectory, "result" + DateTime.Now.ToString("MM-dd HH：mm") + ".png");
                 await File.WriteAllBytesAsync(path, imgBytes);
                 await Share.Default.RequestAsync(new ShareFileRequest
@@ -1334,14 +1334,14 @@ namespace TraceTrainerNet8.Services
             }
         }
 
-        public async Task DownloadDetailResultImg(string imgDateUrl)
+        public async Task DownloadDetailResultImg(string imgDataUrl)
         {
             var code = OperationCode.成功;
             string exMsg = null;
             try
             {
-                string readdata_short = imgDateUrl.Split(",".ToCharArray())[1];   // "data:image/png";base64,
-                var imgBytes = Convert.FromBase64String(readdata_short);
+                string base64Data = imgDataUrl.Split(",".ToCharArray())[1];   // "data:image/png";base64,
+                var imgBytes = Convert.FromBase64String(base64Data);
                 // A copy is written to the cache under a fixed name, so each call overwrites the
                 // previous one. The user's copy is saved from memory below.
                 var path = Path.Combine(FileSystem.CacheDirectory, "result.png");
@@ -1647,8 +1647,8 @@ namespace TraceTrainerNet8.Services
                 }
                 else if (!_isReceivingTTResult && !_isReceiveAllSummary)
                 {
-                    var historySummeryList = await _dbService.ReadTTResultSummaryList();
-                    await OnDataReceive(ReceiveDataType.DB记录摘要, historySummeryList);
+                    var historySummaryList = await _dbService.ReadTTResultSummaryList();
+                    await OnDataReceive(ReceiveDataType.DB记录摘要, historySummaryList);
                     await OnDataReceive(ReceiveDataType.历史传输完成, []);
                 }
             }
@@ -1712,8 +1712,8 @@ namespace TraceTrainerNet8.Services
             {
                 if (code == OperationCode.成功)
                 {
-                    var historySummeryList = await _dbService.ReadRaceList();
-                    await OnDataReceive(ReceiveDataType.战术分析记录, historySummeryList);
+                    var raceList = await _dbService.ReadRaceList();
+                    await OnDataReceive(ReceiveDataType.战术分析记录, raceList);
                 }
                 await OnDataReceive(ReceiveDataType.全局消息, new SimpleMessage(code, exMsg));
             }
@@ -1736,8 +1736,8 @@ namespace TraceTrainerNet8.Services
             {
                 if (code == OperationCode.成功)
                 {
-                    var historySummeryList = await _dbService.ReadRaceList();
-                    await OnDataReceive(ReceiveDataType.战术分析记录, historySummeryList);
+                    var raceList = await _dbService.ReadRaceList();
+                    await OnDataReceive(ReceiveDataType.战术分析记录, raceList);
                 }
                 await OnDataReceive(ReceiveDataType.全局消息, new SimpleMessage(code, exMsg));
             }

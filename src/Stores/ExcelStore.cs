@@ -139,48 +139,48 @@ namespace TraceTrainerNet8.Stores
                         // assumed to share the same titles; the column order here must match the
                         // value row below.
                         ExcelTranscript item = items[0];
-                        IRow rowx1 = ws.CreateRow(currentIndex);
-                        rowx1.CreateCell(0).SetCellValue(item.StartDateFormat?.Title);
-                        rowx1.CreateCell(1).SetCellValue(item.OwnerName?.Title);
-                        rowx1.CreateCell(2).SetCellValue(item.HistoryName?.Title);
-                        rowx1.CreateCell(3).SetCellValue(item.RecordMapName?.Title);
-                        rowx1.CreateCell(4).SetCellValue(item.HistoryProfile?.TotalDistance?.Title);
-                        rowx1.CreateCell(5).SetCellValue(item.HistoryProfile?.SprintDistance?.Title);
-                        rowx1.CreateCell(6).SetCellValue(item.HistoryProfile?.AttackDefencePer?.Title);
-                        rowx1.CreateCell(7).SetCellValue(item.HistoryProfile?.AverageSpeed?.Title);
-                        rowx1.CreateCell(8).SetCellValue(item.HistoryProfile?.MaxSpeed?.Title);
-                        rowx1.CreateCell(9).SetCellValue(item.HistoryProfile?.SprintTime?.Title);
-                        rowx1.CreateCell(10).SetCellValue(item.HistoryProfile?.SprintCount?.Title);
-                        rowx1.CreateCell(11).SetCellValue(item.HistoryProfile?.Caloric?.Title);
-                        rowx1.CreateCell(12).SetCellValue(item.HistoryProfile?.PlayTime?.Title);
-                        rowx1.CreateCell(13).SetCellValue(item.HistoryProfile?.MaxAcceleration?.Title);
-                        rowx1.CreateCell(14).SetCellValue(item.HistoryProfile?.MaxDeceleration?.Title);
-                        rowx1.CreateCell(15).SetCellValue(item.HistoryProfile?.AccelerationCount?.Title);
-                        rowx1.CreateCell(16).SetCellValue(item.HistoryProfile?.DecelerationCount?.Title);
+                        IRow headerRow = ws.CreateRow(currentIndex);
+                        headerRow.CreateCell(0).SetCellValue(item.StartDateFormat?.Title);
+                        headerRow.CreateCell(1).SetCellValue(item.OwnerName?.Title);
+                        headerRow.CreateCell(2).SetCellValue(item.HistoryName?.Title);
+                        headerRow.CreateCell(3).SetCellValue(item.RecordMapName?.Title);
+                        headerRow.CreateCell(4).SetCellValue(item.HistoryProfile?.TotalDistance?.Title);
+                        headerRow.CreateCell(5).SetCellValue(item.HistoryProfile?.SprintDistance?.Title);
+                        headerRow.CreateCell(6).SetCellValue(item.HistoryProfile?.AttackDefencePer?.Title);
+                        headerRow.CreateCell(7).SetCellValue(item.HistoryProfile?.AverageSpeed?.Title);
+                        headerRow.CreateCell(8).SetCellValue(item.HistoryProfile?.MaxSpeed?.Title);
+                        headerRow.CreateCell(9).SetCellValue(item.HistoryProfile?.SprintTime?.Title);
+                        headerRow.CreateCell(10).SetCellValue(item.HistoryProfile?.SprintCount?.Title);
+                        headerRow.CreateCell(11).SetCellValue(item.HistoryProfile?.Caloric?.Title);
+                        headerRow.CreateCell(12).SetCellValue(item.HistoryProfile?.PlayTime?.Title);
+                        headerRow.CreateCell(13).SetCellValue(item.HistoryProfile?.MaxAcceleration?.Title);
+                        headerRow.CreateCell(14).SetCellValue(item.HistoryProfile?.MaxDeceleration?.Title);
+                        headerRow.CreateCell(15).SetCellValue(item.HistoryProfile?.AccelerationCount?.Title);
+                        headerRow.CreateCell(16).SetCellValue(item.HistoryProfile?.DecelerationCount?.Title);
                         currentIndex++;
                         #endregion
                         // One row per transcript under the shared header, columns 0 to 16 in the
                         // same order as the header.
-                        foreach (ExcelTranscript item2 in items)
+                        foreach (ExcelTranscript transcript in items)
                         {
-                            IRow rowx2 = ws.CreateRow(currentIndex);
-                            rowx2.CreateCell(0).SetCellValue(item2.StartDateFormat?.Value);
-                            rowx2.CreateCell(1).SetCellValue(item2.OwnerName?.Value);
-                            rowx2.CreateCell(2).SetCellValue(item2.HistoryName?.Value);
-                            rowx2.CreateCell(3).SetCellValue(item2.RecordMapName?.Value);
-                            rowx2.CreateCell(4).SetCellValue(item2.HistoryProfile?.TotalDistance?.Value);
-                            rowx2.CreateCell(5).SetCellValue(item2.HistoryProfile?.SprintDistance?.Value);
-                            rowx2.CreateCell(6).SetCellValue(item2.HistoryProfile?.AttackDefencePer?.Value);
-                            rowx2.CreateCell(7).SetCellValue(item2.HistoryProfile?.AverageSpeed?.Value);
-                            rowx2.CreateCell(8).SetCellValue(item2.HistoryProfile?.MaxSpeed?.Value);
-                            rowx2.CreateCell(9).SetCellValue(item2.HistoryProfile?.SprintTime?.Value);
-                            rowx2.CreateCell(10).SetCellValue(item2.HistoryProfile?.SprintCount?.Value);
-                            rowx2.CreateCell(11).SetCellValue(item2.HistoryProfile?.Caloric?.Value);
-                            rowx2.CreateCell(12).SetCellValue(item2.HistoryProfile?.PlayTime?.Value);
-                            rowx2.CreateCell(13).SetCellValue(item2.HistoryProfile?.MaxAcceleration?.Value);
-                            rowx2.CreateCell(14).SetCellValue(item2.HistoryProfile?.MaxDeceleration?.Value);
-                            rowx2.CreateCell(15).SetCellValue(item2.HistoryProfile?.AccelerationCount?.Value);
-                            rowx2.CreateCell(16).SetCellValue(item2.HistoryProfile?.DecelerationCount?.Value);
+                            IRow valueRow = ws.CreateRow(currentIndex);
+                            valueRow.CreateCell(0).SetCellValue(transcript.StartDateFormat?.Value);
+                            valueRow.CreateCell(1).SetCellValue(transcript.OwnerName?.Value);
+                            valueRow.CreateCell(2).SetCellValue(transcript.HistoryName?.Value);
+                            valueRow.CreateCell(3).SetCellValue(transcript.RecordMapName?.Value);
+                            valueRow.CreateCell(4).SetCellValue(transcript.HistoryProfile?.TotalDistance?.Value);
+                            valueRow.CreateCell(5).SetCellValue(transcript.HistoryProfile?.SprintDistance?.Value);
+                            valueRow.CreateCell(6).SetCellValue(transcript.HistoryProfile?.AttackDefencePer?.Value);
+                            valueRow.CreateCell(7).SetCellValue(transcript.HistoryProfile?.AverageSpeed?.Value);
+                            valueRow.CreateCell(8).SetCellValue(transcript.HistoryProfile?.MaxSpeed?.Value);
+                            valueRow.CreateCell(9).SetCellValue(transcript.HistoryProfile?.SprintTime?.Value);
+                            valueRow.CreateCell(10).SetCellValue(transcript.HistoryProfile?.SprintCount?.Value);
+                            valueRow.CreateCell(11).SetCellValue(transcript.HistoryProfile?.Caloric?.Value);
+                            valueRow.CreateCell(12).SetCellValue(transcript.HistoryProfile?.PlayTime?.Value);
+                            valueRow.CreateCell(13).SetCellValue(transcript.HistoryProfile?.MaxAcceleration?.Value);
+                            valueRow.CreateCell(14).SetCellValue(transcript.HistoryProfile?.MaxDeceleration?.Value);
+                            valueRow.CreateCell(15).SetCellValue(transcript.HistoryProfile?.AccelerationCount?.Value);
+                            valueRow.CreateCell(16).SetCellValue(transcript.HistoryProfile?.DecelerationCount?.Value);
                             currentIndex++;
                         }
                     }
@@ -193,8 +193,8 @@ namespace TraceTrainerNet8.Stores
                 if (includeImgUrl != null && includeImgUrl.Length > 0)
                 {
                     int dataIndex = 0;
-                    int height = 10, width = 5;
-                    int offset = 2;
+                    int height = 10, column = 5;
+                    int width = 2;
                     foreach (var imgUrl in includeImgUrl)
                     {
                         //读取Base64图片数据流
@@ -209,12 +209,12 @@ namespace TraceTrainerNet8.Stores
                             var patriarch = ws.CreateDrawingPatriarch();
                             IClientAnchor anchor = wb.GetCreationHelper().CreateClientAnchor();       // 创建锚点，设置图片存放位置
                             //设置图片的行列位置
-                            anchor.Col1 = width;
+                            anchor.Col1 = column;
                             // Images are stacked from row zero down column five, each spanning 10
                             // rows and 2 columns, for example the second image covers rows 10 to
                             // 20 and columns 5 to 7.
                             anchor.Row1 = dataIndex;
-                            anchor.Col2 = width + offset;
+                            anchor.Col2 = column + width;
                             anchor.Row2 = dataIndex + height;
                             patriarch.CreatePicture(anchor, pictureIdx);
                         }

@@ -18,7 +18,7 @@ namespace TraceTrainerNet8.Stores
         /// <exception cref="OperationCodeException"></exception>
         public async Task<SimpleLocation> GetCurrentGPS()
         {
-            CancellationTokenSource _cancelTokenSource = new CancellationTokenSource();
+            CancellationTokenSource cancelTokenSource = new CancellationTokenSource();
            
             try
             {
@@ -26,8 +26,8 @@ namespace TraceTrainerNet8.Stores
                 var request = new GeolocationRequest(GeolocationAccuracy.Best, TimeSpan.FromSeconds(10));
                 // The token cancels after 5 seconds, before the request's 10-second timeout, so
                 // the effective limit is 5 seconds.
-                _cancelTokenSource.CancelAfter(5000);
-                Microsoft.Maui.Devices.Sensors.Location? location = await Geolocation.Default.GetLocationAsync(request, _cancelTokenSource.Token);
+                cancelTokenSource.CancelAfter(5000);
+                Microsoft.Maui.Devices.Sensors.Location? location = await Geolocation.Default.GetLocationAsync(request, cancelTokenSource.Token);
                 if (location != null)
                 {
                     return new SimpleLocation( location.Latitude, location.Longitude );
@@ -52,7 +52,7 @@ namespace TraceTrainerNet8.Stores
             }
             finally
             {
-                _cancelTokenSource.Dispose();
+                cancelTokenSource.Dispose();
             }
         }
     }
